@@ -1,0 +1,488 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using AN2K_NET_WRAPPER;
+
+namespace An2k_Net_Wrapper_Utilities
+{
+    /// <summary>
+    /// Static helpers that move finger, bound and quality lists between managed lists and the
+    /// pointer arrays the native library reads. Each native list is an array of IntPtr.Size-byte
+    /// slots, each slot pointing to one element struct in its own AllocHGlobal block.
+    /// </summary>
+    public class An2k_Utils
+    {
+        /// <summary>
+        /// Returns an unmanaged copy of data sized by Marshal.SizeOf. The caller owns the block and
+        /// must release it with Marshal.FreeHGlobal.
+        /// </summary>
+        public static IntPtr MarshalToPointer(object data)
+        {
+            IntPtr buffer = Marshal.AllocHGlobal(Marshal.SizeOf(data));
+            // fDeleteOld is false because the block is new, so there is no earlier content to
+            // destroy.
+            Marshal.StructureToPtr(data, buffer, false);
+            return buffer;
+        }
+
+        /// <summary>
+        /// Reads a new managed object of type t from buf. buf must point to at least
+        /// Marshal.SizeOf(t) readable bytes.
+        /// </summary>
+        public static object MarshalToStruct(IntPtr buf, Type t)
+        {
+            return Marshal.PtrToStructure(buf, t);
+        }
+
+        /// <summary>
+        /// Copies bufArr into a temporary unmanaged block, marshals it as type t, then frees the
+        /// block. bufArr must be at least Marshal.SizeOf(t) bytes long.
+        /// </summary>
+        public static object DeserializeToStruct(byte[] bufArr, Type t)
+        {
+            IntPtr buffer = Marshal.AllocHGlobal(bufArr.Length);
+
+            // test to see if buffer is valid
+            if (buffer == IntPtr.Zero)
+            {
+                throw new Exception("ByteArrayToStruct, cannot alloc memory");
+            }
+
+            {
+                Marshal.Copy(bufArr, 0, buffer, bufArr.Length);
+                object test = MarshalToStruct(buffer, t);
+                // The block is freed only after the struct has been read into managed memory. If
+                // MarshalToStruct throws, this line never runs.
+                Marshal.FreeHGlobal(buffer);
+                return test;
+            }
+        }
+
+        /// <summary>
+        /// Reads at most strSize bytes and stops at the first zero byte. Each byte becomes one
+        /// char, so byte 0x41 gives 'A' and bytes above 0x7F map to Latin-1 code points. With
+        /// strSize 0 the result is empty.
+        /// </summary>
+        public static string GetStringFromIntPtr(IntPtr Source,int strSize)
+        {
+            string result = "";
+            byte[] st;
+            st = new byte[strSize];
+            Marshal.Copy(Source, st, 0, strSize);
+            for(int i = 0;i < strSize;i++)
+            {
+                if(st[i] != 0)
+                {
+                    result += (char)((int) st[i]);
+                }
+                else
+                    break;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Builds a native amputation list. The caller owns every element block and the pointer
+        /// array, and FreeAllocatedMemForList(fingers, num_fingers) releases both levels.
+        /// </summary>
+        public static AN2K_FingerAmpList CreateAmpListFromNETList(List<NW_AN2K_FING_AMP> AmpList)
+        {
+            AN2K_FingerAmpList TempAmpList = new AN2K_FingerAmpList();
+            // alloc buffers for pointers
+            Byte[] TempBytes = new Byte[IntPtr.Size * AmpList.Count];
+            for (int i = 0; i < AmpList.Count; i++)
+            {
+                AN2K_FingerAmp TempAmp = new AN2K_FingerAmp();
+                TempAmp.amp_code = AmpList[i].amp_code;
+                TempAmp.fing_id = AmpList[i].fing_id;
+                // The element block stays allocated because its address is what the native list
+                // stores.
+                IntPtr innerBuf = MarshalToPointer(TempAmp);
+                // Boxing the IntPtr into its own block makes its bytes readable through
+                // Marshal.Copy. Only this temporary outer block is freed.
+                IntPtr outerBuf = MarshalToPointer(innerBuf);
+                Marshal.Copy(outerBuf,TempBytes,(IntPtr.Size * i),IntPtr.Size);
+                Marshal.FreeHGlobal(outerBuf);
+            }
+            // If AmpList is empty, this allocates zero bytes and num_fingers is 0.
+            TempAmpList.fingers = Marshal.AllocHGlobal(TempBytes.Length);
+            TempAmpList.num_fingers = AmpList.Count;
+            Marshal.Copy(TempBytes,0,TempAmpList.fingers,TempBytes.Length);
+            return TempAmpList;
+        }
+
+        /// <summary>
+        /// Reads num_fingers pointer slots from fingers. Every slot must point to a valid
+        /// AN2K_FingerAmp. The native memory is only read here and never freed.
+        /// </summary>
+        public static List<NW_AN2K_FING_AMP> CreateNETListFromAmpList(AN2K_FingerAmpList AmpList)
+        {
+            Byte[] TempBytes = new Byte[IntPtr.Size * AmpList.num_fingers];
+            Marshal.Copy(AmpList.fingers,TempBytes,0,TempBytes.Length);
+            List<NW_AN2K_FING_AMP> result = new List<NW_AN2K_FING_AMP>();
+            for(int i = 0; i < AmpList.num_fingers;i++)
+            {
+                // A temporary one-pointer block is used so the slot bytes can be turned back into
+                // an IntPtr. It is freed at the end of each iteration.
+                IntPtr outerBuf = Marshal.AllocHGlobal(IntPtr.Size);
+                Marshal.Copy(TempBytes,i*IntPtr.Size,outerBuf,IntPtr.Size);
+                IntPtr innerBuf = (IntPtr)MarshalToStruct(outerBuf, typeof(IntPtr));
+                AN2K_FingerAmp TempAmp =(AN2K_FingerAmp)MarshalToStruct(innerBuf, typeof(AN2K_FingerAmp));
+                NW_AN2K_FING_AMP TempNet = new NW_AN2K_FING_AMP(TempAmp.fing_id, TempAmp.amp_code);
+                result.Add(TempNet);
+                Marshal.FreeHGlobal(outerBuf);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Same layout and ownership as CreateAmpListFromNETList. The native struct holds bounds as
+        /// decimal text, so a bound of 120 is stored as "120".
+        /// </summary>
+        public static AN2K_FourFingBound CreateSegmListFromNETList(List<NW_AN2K_FING_SEGMENT> SegmList)
+        {
+            AN2K_FourFingBound TempSegmList = new AN2K_FourFingBound();
+            Byte[] TempBytes = new Byte[IntPtr.Size * SegmList.Count];
+            for (int i = 0; i < SegmList.Count; i++)
+            {
+                AN2K_FingerSegment TempSegm = new AN2K_FingerSegment();
+                TempSegm.bottom_bound = SegmList[i].bottom_bound.ToString();
+                TempSegm.left_bound = SegmList[i].left_bound.ToString();
+                TempSegm.right_bound = SegmList[i].right_bound.ToString();
+                TempSegm.top_bound = SegmList[i].top_bound.ToString();
+                TempSegm.fing_id = SegmList[i].fing_id;
+                IntPtr innerBuf = MarshalToPointer(TempSegm);
+                IntPtr outerBuf = MarshalToPointer(innerBuf);
+                Marshal.Copy(outerBuf, TempBytes, (IntPtr.Size * i), IntPtr.Size);
+                Marshal.FreeHGlobal(outerBuf);
+            }
+            TempSegmList.fingers = Marshal.AllocHGlobal(TempBytes.Length);
+            TempSegmList.num_fingers = SegmList.Count;
+            Marshal.Copy(TempBytes, 0, TempSegmList.fingers, TempBytes.Length);
+            return TempSegmList;
+        }
+
+        /// <summary>
+        /// Each bound is parsed back with short.Parse. Text that is not a number, or is outside
+        /// -32768..32767, throws, and the list built so far is lost.
+        /// </summary>
+        public static List<NW_AN2K_FING_SEGMENT> CreateNETListFromSegmList(AN2K_FourFingBound SegmList)
+        {
+            Byte[] TempBytes = new Byte[IntPtr.Size * SegmList.num_fingers];
+            Marshal.Copy(SegmList.fingers, TempBytes, 0, TempBytes.Length);
+            List<NW_AN2K_FING_SEGMENT> result = new List<NW_AN2K_FING_SEGMENT>();
+            for (int i = 0; i < SegmList.num_fingers; i++)
+            {
+                IntPtr outerBuf = Marshal.AllocHGlobal(IntPtr.Size);
+                Marshal.Copy(TempBytes, i * IntPtr.Size, outerBuf, IntPtr.Size);
+                IntPtr innerBuf = (IntPtr)MarshalToStruct(outerBuf, typeof(IntPtr));
+                AN2K_FingerSegment TempSegm = (AN2K_FingerSegment)MarshalToStruct(innerBuf, typeof(AN2K_FingerSegment));
+                NW_AN2K_FING_SEGMENT TempNet = new NW_AN2K_FING_SEGMENT(TempSegm.fing_id,(short) short.Parse(TempSegm.left_bound),
+                                                    (short) short.Parse(TempSegm.right_bound),(short)short.Parse(TempSegm.top_bound),(short)short.Parse(TempSegm.bottom_bound));
+                result.Add(TempNet);
+                Marshal.FreeHGlobal(outerBuf);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Writes each element pointer straight into the native array with WriteIntPtr instead of
+        /// staging it through a byte array. The resulting layout is the same.
+        /// </summary>
+        public static AN2K_FourFingerQuality CreateNfiqListFromNETList(List<NW_AN2K_FING_QUALITY> QualList)
+        {
+            AN2K_FourFingerQuality TempQualList = new AN2K_FourFingerQuality();
+            // The array is allocated before the loop because every slot is written in place.
+            TempQualList.fingers = Marshal.AllocHGlobal(IntPtr.Size * QualList.Count);
+            for (int i = 0; i < QualList.Count;i++)
+            {
+                AN2K_FingerQuality TempQual = new AN2K_FingerQuality();
+                TempQual.quality = QualList[i].quality.ToString();
+                TempQual.fing_id = QualList[i].fing_id;
+                IntPtr innerBuf = MarshalToPointer(TempQual);
+                Marshal.WriteIntPtr(TempQualList.fingers, ((IntPtr.Size * i)), innerBuf);
+            }
+            TempQualList.num_fingers = QualList.Count;
+            return TempQualList;
+        }
+
+        /// <summary>
+        /// Quality text must parse as a byte (0..255), otherwise byte.Parse throws.
+        /// </summary>
+        public static List<NW_AN2K_FING_QUALITY> CreateNETListFromNfiqList(AN2K_FourFingerQuality QualList)
+        {
+            Byte[] TempBytes = new Byte[IntPtr.Size * QualList.num_fingers];
+            Marshal.Copy(QualList.fingers, TempBytes, 0, TempBytes.Length);
+            List<NW_AN2K_FING_QUALITY> result = new List<NW_AN2K_FING_QUALITY>();
+            for (int i = 0; i < QualList.num_fingers; i++)
+            {
+                IntPtr outerBuf = Marshal.AllocHGlobal(IntPtr.Size);
+                Marshal.Copy(TempBytes, i * IntPtr.Size, outerBuf, IntPtr.Size);
+                IntPtr innerBuf = (IntPtr)MarshalToStruct(outerBuf, typeof(IntPtr));
+                AN2K_FingerQuality TempQual = (AN2K_FingerQuality)MarshalToStruct(innerBuf, typeof(AN2K_FingerQuality));
+                NW_AN2K_FING_QUALITY TempNet = new NW_AN2K_FING_QUALITY(TempQual.fing_id, (byte)byte.Parse(TempQual.quality));
+                result.Add(TempNet);
+                Marshal.FreeHGlobal(outerBuf);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Vendor and algorithm IDs and the quality are converted to decimal strings for the native
+        /// struct. They are parsed back with ushort.Parse and byte.Parse when read.
+        /// </summary>
+        public static AN2K_AlternateQualityList CreateAltQualListFromNETList(List<NW_AN2K_ALT_QUAL> AltQualList)
+        {
+            AN2K_AlternateQualityList TempAltQualList = new AN2K_AlternateQualityList();
+            Byte[] TempBytes = new Byte[IntPtr.Size * AltQualList.Count];
+            for (int i = 0; i < AltQualList.Count; i++)
+            {
+                AN2K_AlternateQuality TempQual = new AN2K_AlternateQuality();
+                TempQual.Algorithm_ID = AltQualList[i].Algorithm_ID.ToString();
+                TempQual.Vendor_ID = AltQualList[i].Vendor_ID.ToString();
+                TempQual.quality = AltQualList[i].quality.ToString();
+                TempQual.fing_id = AltQualList[i].fing_id;
+                IntPtr innerBuf = MarshalToPointer(TempQual);
+                IntPtr outerBuf = MarshalToPointer(innerBuf);
+                Marshal.Copy(outerBuf, TempBytes, (IntPtr.Size * i), IntPtr.Size);
+                Marshal.FreeHGlobal(outerBuf);
+            }
+            TempAltQualList.fingers = Marshal.AllocHGlobal(TempBytes.Length);
+            TempAltQualList.num_fingers = AltQualList.Count;
+            Marshal.Copy(TempBytes, 0, TempAltQualList.fingers, TempBytes.Length);
+            return TempAltQualList;
+        }
+
+        /// <summary>
+        /// Vendor_ID and Algorithm_ID must fit in 0..65535 and quality in 0..255, otherwise parsing
+        /// throws.
+        /// </summary>
+        public static List<NW_AN2K_ALT_QUAL> CreateNETListFromAltQualList(AN2K_AlternateQualityList AltQualList)
+        {
+            Byte[] TempBytes = new Byte[IntPtr.Size * AltQualList.num_fingers];
+            Marshal.Copy(AltQualList.fingers, TempBytes, 0, TempBytes.Length);
+            List<NW_AN2K_ALT_QUAL> result = new List<NW_AN2K_ALT_QUAL>();
+            for (int i = 0; i < AltQualList.num_fingers; i++)
+            {
+                IntPtr outerBuf = Marshal.AllocHGlobal(IntPtr.Size);
+                Marshal.Copy(TempBytes, i * IntPtr.Size, outerBuf, IntPtr.Size);
+                IntPtr innerBuf = (IntPtr)MarshalToStruct(outerBuf, typeof(IntPtr));
+                AN2K_AlternateQuality TempQual = (AN2K_AlternateQuality)MarshalToStruct(innerBuf, typeof(AN2K_AlternateQuality));
+                NW_AN2K_ALT_QUAL TempNet = new NW_AN2K_ALT_QUAL(TempQual.fing_id, (byte)byte.Parse(TempQual.quality), ushort.Parse(TempQual.Vendor_ID), ushort.Parse(TempQual.Algorithm_ID));
+                result.Add(TempNet);
+                Marshal.FreeHGlobal(outerBuf);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The palm list uses the native field names Algorhythms and AlgorhythmsNumber in place of
+        /// fingers and num_fingers. The ownership rules are the same.
+        /// </summary>
+        public static AN2K_PalmQualityList CreatePalmQualListFromNETList(List<NW_AN2K_PALM_QUAL> PalmQualList)
+        {
+            AN2K_PalmQualityList TempPalmQualList = new AN2K_PalmQualityList();
+            Byte[] TempBytes = new Byte[IntPtr.Size * PalmQualList.Count];
+            for (int i = 0; i < PalmQualList.Count; i++)
+            {
+                AN2K_PalmQuality TempQual = new AN2K_PalmQuality();
+                TempQual.Algorithm_ID = PalmQualList[i].Algorithm_ID.ToString();
+                TempQual.Vendor_ID = PalmQualList[i].Vendor_ID.ToString();
+                TempQual.quality = PalmQualList[i].quality.ToString();
+                TempQual.PalmID = PalmQualList[i].PalmID;
+                IntPtr innerBuf = MarshalToPointer(TempQual);
+                IntPtr outerBuf = MarshalToPointer(innerBuf);
+                Marshal.Copy(outerBuf, TempBytes, (IntPtr.Size * i), IntPtr.Size);
+                Marshal.FreeHGlobal(outerBuf);
+            }
+            TempPalmQualList.Algorhythms = Marshal.AllocHGlobal(TempBytes.Length);
+            TempPalmQualList.AlgorhythmsNumber = PalmQualList.Count;
+            Marshal.Copy(TempBytes, 0, TempPalmQualList.Algorhythms, TempBytes.Length);
+            return TempPalmQualList;
+        }
+
+        /// <summary>
+        /// Reads AlgorhythmsNumber pointers. Each one must point to an AN2K_PalmQuality.
+        /// </summary>
+        public static List<NW_AN2K_PALM_QUAL> CreateNETListFromPalmQualList(AN2K_PalmQualityList PalmQualList)
+        {
+            Byte[] TempBytes = new Byte[IntPtr.Size * PalmQualList.AlgorhythmsNumber];
+            Marshal.Copy(PalmQualList.Algorhythms, TempBytes, 0, TempBytes.Length);
+            List<NW_AN2K_PALM_QUAL> result = new List<NW_AN2K_PALM_QUAL>();
+            for (int i = 0; i < PalmQualList.AlgorhythmsNumber; i++)
+            {
+                IntPtr outerBuf = Marshal.AllocHGlobal(IntPtr.Size);
+                Marshal.Copy(TempBytes, i * IntPtr.Size, outerBuf, IntPtr.Size);
+                IntPtr innerBuf = (IntPtr)MarshalToStruct(outerBuf, typeof(IntPtr));
+                AN2K_PalmQuality TempQual = (AN2K_PalmQuality)MarshalToStruct(innerBuf, typeof(AN2K_PalmQuality));
+                NW_AN2K_PALM_QUAL TempNet = new NW_AN2K_PALM_QUAL(TempQual.PalmID, (byte)byte.Parse(TempQual.quality), ushort.Parse(TempQual.Vendor_ID), ushort.Parse(TempQual.Algorithm_ID));
+                result.Add(TempNet);
+                Marshal.FreeHGlobal(outerBuf);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Frees each element block and then relies on the caller's pointer array. Use it only for
+        /// lists built by the Create...FromNETList helpers, since it calls FreeHGlobal on the
+        /// element blocks. NumElem must match the number of slots.
+        /// </summary>
+        public static void FreeAllocatedMemForList(IntPtr ListToFree,int NumElem)
+        {
+            Byte[] TempBytes = new Byte[IntPtr.Size * NumElem];
+            Marshal.Copy(ListToFree, TempBytes, 0, TempBytes.Length);
+            for (int i = 0; i < NumElem; i++)
+            {
+                IntPtr outerBuf = Marshal.AllocHGlobal(IntPtr.Size);
+                Marshal.Copy(TempBytes, i * IntPtr.Size, outerBuf, IntPtr.Size);
+                IntPtr innerBuf = (IntPtr)MarshalToStruct(outerBuf, typeof(IntPtr));
+                // Each element is freed through the pointer read from its slot, and the temporary
+                // slot holder is freed right after.
+                Marshal.FreeHGlobal(innerBuf);
+                Marshal.FreeHGlobal(outerBuf);
+            }
+        }
+    }
+
+    /// <summary>
+    /// P/Invoke entry points of AN2K_LIB.dll. Strings are marshalled as ANSI. Functions that return
+    /// Int32 report status codes matching NW_AN2K_ERRORS.
+    /// </summary>
+    public class An2kdll_NetWrapper
+    {
+        [DllImport("AN2K_LIB.dll")]
+        public static extern Int32 rec_copy(ref AN2K_Record dst, ref AN2K_Record src);
+
+        [DllImport("AN2K_LIB.dll",EntryPoint="Create_ANSI_NIST",CharSet = CharSet.Ansi)]
+        public static extern Int32 Create_ANSI_NIST(IntPtr oansi_nist, Int32 Version, String TypeOfTransaction,
+                                                            Int32 Priority, String DestinationAgency, String OriginatingAgency,
+                                                            String TransactionControlID, String TransactionControlReference,
+                                                            Single NominalScanningResolution, Single NominalTransmitResolution, String DomainNameID);
+
+        /// <summary>
+        /// Every IntPtr text output must point to a caller buffer large enough for the field. The
+        /// matching out length can then be passed to GetStringFromIntPtr.
+        /// </summary>
+        [DllImport("AN2K_LIB.dll", EntryPoint = "GetEFTSType1_Info", CharSet = CharSet.Ansi)]
+        public static extern Int32 GetEFTSType1_Info(ref AN2K_Record record, out Int32 Version,IntPtr TransactionType,
+                                                            out Int32 Priority,IntPtr pDestinationAgency,out Int32 DestAgencyLen,
+                                                            IntPtr pOriginatingAgency,out Int32 OriginatingAgencyLen,IntPtr pTransContrNum,
+                                                            out Int32 TransContrNumLen,IntPtr pTransContrRef,out Int32 TransContrRefLen,
+                                                            out Single NominalScanRes,out Single NominalTXRes,IntPtr pDominion,out Int32 DominionLen);
+
+        [DllImport("AN2K_LIB.dll",EntryPoint = "UpdateETFStype_1",CharSet = CharSet.Ansi)]
+        public static extern Int32 UpdateETFStype_1(ref AN2K_Record record, Single NominalScanningResolution,Single NominalTransmitResolution);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "image2ETFStype_14",CharSet = CharSet.Ansi)]
+        public static extern Int32 image2ETFStype_14(IntPtr orecord,IntPtr FingerprintImage, Int32 FPImageSize, Int32 FPImageWidth,Int32 FPImageHeight,
+                                                    Int32 FPImagePixelDepth,double ScanResolutionPPMM, String CompressionType,Int32 ImpressionType,
+                                                    String ImageSource,String Comment, String FingerPosition, IntPtr AmputationList, IntPtr boundaries,
+                                                    IntPtr qualities, IntPtr segqual, IntPtr altqual);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "UpdateETFStype_14",CharSet = CharSet.Ansi)]
+        public static extern Int32 UpdateETFStype_14(IntPtr record, IntPtr FingerprintImage, Int32 FPImageSize, Int32 FPImageWidth,
+                                                      Int32 FPImageHeight, double ScanResolutionPPMM,IntPtr AmputationList,
+                                                      IntPtr boundaries, IntPtr qualities, IntPtr segqual, IntPtr altqual);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "Get_EFTStype14_Info",CharSet = CharSet.Ansi)]
+        public static extern Int32 Get_EFTStype14_Info(ref AN2K_Record record, IntPtr FingerprintImage, out Int32 ImageSize,out Int32 w,out Int32 h,
+                                                        out Int32 PixelDepth, out double Resolution_ppmm, IntPtr ImageCompression, 
+                                                        out Int32 ImageImpression, IntPtr source_str, IntPtr comment, IntPtr finger_position_list,
+                                                        IntPtr pamp_list, IntPtr pboundaries, IntPtr pqualities, IntPtr psegqual, IntPtr paltqual);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "image2ETFStype_4",CharSet = CharSet.Ansi)]
+        public static extern Int32 image2ETFStype_4(IntPtr orecord, IntPtr FingerprintImage, Int32 FPImageSize, Int32 ImpressionType,
+                                                    Int32 FingerPosition, Int32 ScanResolutionID, Int32 FPImageWidth, Int32 FPImageHeight,
+                                                    String CompressionType);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "UpdateETFStype_4",CharSet = CharSet.Ansi)]
+        public static extern Int32 UpdateETFStype_4(ref AN2K_Record orecord, IntPtr FingerprintImage, Int32 FPImageSize,
+                                                    Int32 ScanResolutionID,Int32 FPImageWidth, Int32 FPImageHeight);
+
+        /// <summary>
+        /// finger_position is marshalled in both directions, so the native side can fill the
+        /// caller's array.
+        /// </summary>
+        [DllImport("AN2K_LIB.dll", EntryPoint = "Get_EFTStype4_Info",CharSet = CharSet.Ansi)]
+        public static extern Int32 Get_EFTStype4_Info(ref AN2K_Record orecord, IntPtr FingerprintImage, out Int32 ImageSize,
+                                                        out Int32 ImageImpression, [In(), Out()] Int32[] finger_position, out Int32 ImageResolution,
+                                                        out Int32 w, out Int32 h, IntPtr ImageCompression);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "CreateETFStype_2",CharSet = CharSet.Ansi)]
+        public static extern Int32 CreateETFStype_2(IntPtr orecord, String Mak, String Modl, String SerNo,IntPtr amp_list);
+
+        /// <summary>
+        /// amp_list is passed by value here, while CreateETFStype_2 takes a pointer to the list.
+        /// </summary>
+        [DllImport("AN2K_LIB.dll", EntryPoint = "UpdateETFStype_2",CharSet = CharSet.Ansi)]
+        public static extern Int32 UpdateETFStype_2(ref AN2K_Record orecord, String Mak, String Modl, String SerNo,AN2K_FingerAmpList amp_list);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "image2ETFStype_15",CharSet = CharSet.Ansi)]
+        public static extern Int32 image2ETFStype_15(IntPtr orecord, IntPtr PPImage,Int32 PPImageSize, Int32 PPImageWidth,Int32 PPImageHeight,
+                                                      Int32 BitsPerPixel, double PPImageResolutionPPMM,String CompressionType,Int32 ImpressionType,
+                                                        String ImageSource, String Comment, String PalmPosition, IntPtr PalmQualitiesList);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "Get_EFTStype15_Info",CharSet = CharSet.Ansi)]
+        public static extern Int32 Get_EFTStype15_Info(ref AN2K_Record record, IntPtr PPImage, out Int32 ImageSize,
+                                                        out Int32 w, out Int32 h,out Int32 BitsPerPixel, out double Resolution_ppmm,
+                                                         IntPtr ImageCompression, out Int32 ImageImpression, IntPtr source_str, IntPtr comment,
+                                                         IntPtr PalmPosition, IntPtr PalmQualitiesList);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "UpdateETFStype_15",CharSet = CharSet.Ansi)]
+        public static extern Int32 UpdateETFStype_15(ref AN2K_Record orecord, IntPtr PPImage,
+                                                      Int32 PPImageSize, Int32 PPImageWidth,Int32 PPImageHeight, double PPImageResolutionPPMM,
+                                                       IntPtr PalmQualitiesList);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "Get_EFTStype2_Info",CharSet = CharSet.Ansi)]
+        public static extern Int32 Get_EFTStype2_Info(ref AN2K_Record orecord, IntPtr Mak, IntPtr Modl, IntPtr SerNo, IntPtr pamp_list);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "insert_ANSI_NIST_record_ETFS",CharSet = CharSet.Ansi)]
+        public static extern Int32 insert_ANSI_NIST_record_ETFS(Int32 RecordIndex,ref AN2K_Record RecordToBeInserted,IntPtr pAnsiNist);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "delete_ANSI_NIST_record",CharSet = CharSet.Ansi)]
+        public static extern Int32 delete_ANSI_NIST_record(Int32 RecordIndex,IntPtr pAnsiNist);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "read_ANSI_NIST_buffer",CharSet = CharSet.Ansi)]
+        public static extern Int32 read_ANSI_NIST_buffer(IntPtr buffer, Int32 bufLen, IntPtr oansi_nist);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "search_ANSI_NIST_record",CharSet = CharSet.Ansi)]
+        public static extern Int32 search_ANSI_NIST_record(IntPtr oRecList, UInt32 RecordType, ref AN2K_Struct ansi_nist);
+
+        /// <summary>
+        /// On return, bufLen holds the number of bytes written.
+        /// </summary>
+        [DllImport("AN2K_LIB.dll", EntryPoint = "write_ANSI_NIST_2_buffer", CharSet = CharSet.Ansi)]
+        public static extern Int32 write_ANSI_NIST_2_buffer(IntPtr pOutBuffer, out Int32 bufLen, ref AN2K_Struct ansi_nist);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "free_ANSI_NIST",CharSet = CharSet.Ansi)]
+        public static extern void free_ANSI_NIST(IntPtr ansi_nist);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "free_ANSI_NIST_record",CharSet = CharSet.Ansi)]
+        public static extern void free_ANSI_NIST_record(IntPtr record);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "free_ANSI_NIST_record_list",CharSet = CharSet.Ansi)]
+        public static extern void free_ANSI_NIST_record_list(IntPtr record_list);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "free_FOUR_FING_BOUND",CharSet = CharSet.Ansi)]
+        public static extern void free_FOUR_FING_BOUND(IntPtr boundaries);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "free_FOUR_FING_QUALITY",CharSet = CharSet.Ansi)]
+        public static extern void free_FOUR_FING_QUALITY(IntPtr qualities);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "free_ANSI_NIST_amp_list", CharSet = CharSet.Ansi)]
+        public static extern void free_ANSI_NIST_amp_list(IntPtr amp_list);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "free_ANSI_NIST_alt_qual_list",CharSet = CharSet.Ansi)]
+        public static extern void free_ANSI_NIST_alt_qual_list(IntPtr alt_qual_list);
+
+        [DllImport("AN2K_LIB.dll", EntryPoint = "free_ANSI_NIST_palm_qual_list", CharSet = CharSet.Ansi)]
+        public static extern void free_ANSI_NIST_palm_qual_list(IntPtr palm_qual_list);
+
+        /// <summary>
+        /// Buffers produced by the library are released here and not with Marshal.FreeHGlobal.
+        /// </summary>
+        [DllImport("AN2K_LIB.dll", EntryPoint = "free_ANSI_NIST_buffer", CharSet = CharSet.Ansi)]
+        public static extern void free_ANSI_NIST_buffer(IntPtr buffer);
+    }
+}
