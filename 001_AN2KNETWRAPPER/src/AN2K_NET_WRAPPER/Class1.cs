@@ -89,4 +89,9 @@ namespace AN2K_NET_WRAPPER
         public static string NW_ETFS_14_FGP_LEFT_4_FING = "14";
         public static string NW_ETFS_14_FGP_2_THUMBS = "15";
     }
+
+    public class NW_AN2K_AN2007_RECORDS
+    {
+        public static uint NW_TYPE_1_ID = 1;
+    }
 }

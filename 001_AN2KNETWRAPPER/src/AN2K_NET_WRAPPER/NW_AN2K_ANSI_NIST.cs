@@ -445,7 +445,6 @@ namespace AN2K_NET_WRAPPER
                 }
                 Marshal.FreeHGlobal(BufPtr);
                 Ptr1 = (IntPtr)An2k_Utils.MarshalToStruct(Ptr2, typeof(IntPtr));
-                Marshal.FreeHGlobal(Ptr2);
                 if (Ptr1 == IntPtr.Zero)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_AN2K_ANSI_NIST_StoredInfo, Low Level: Unable to read buffer";
@@ -495,6 +494,7 @@ namespace AN2K_NET_WRAPPER
                 // The tree is freed whether or not serialization succeeded.
                 IntPtr FreePtr2 = Marshal.ReadIntPtr(Ptr2);
                 An2kdll_NetWrapper.free_ANSI_NIST(FreePtr2);
+                Marshal.FreeHGlobal(Ptr2);
 
                 /* Process return result */
                 if (RetVal != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
@@ -1118,22 +1118,22 @@ namespace AN2K_NET_WRAPPER
                     throw new Exception(NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING);
                 }
 
-                // ansi_nist is snapshotted before the delete and is what gets passed to
-                // write_ANSI_NIST_2_buffer below.
-                An2k_Net_Wrapper_Utilities.AN2K_Struct ansi_nist =
-                    (An2k_Net_Wrapper_Utilities.AN2K_Struct)An2k_Net_Wrapper_Utilities.An2k_Utils
-                    .MarshalToStruct(pAnsiNist, typeof(An2k_Net_Wrapper_Utilities.AN2K_Struct));
-
                 // The delete acts on the native tree addressed by pAnsiNist.
                 RetVal = An2kdll_NetWrapper.delete_ANSI_NIST_record(RecordIndex, pAnsiNist);
 
                 if (RetVal != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
-                    IntPtr Ptr3 = Marshal.ReadIntPtr(ppAnsiNist);
+                    IntPtr Ptr3 = pAnsiNist;
                     An2kdll_NetWrapper.free_ANSI_NIST(Ptr3);
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_delete_ANSI_NIST_record, Low level: delete_ANSI_NIST_record() returned " + RetVal;
                     throw new Exception(NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING);
                 }
+
+                // ansi_nist is read after the delete, so write_ANSI_NIST_2_buffer below
+                // serializes the tree without the deleted record.
+                An2k_Net_Wrapper_Utilities.AN2K_Struct ansi_nist =
+                    (An2k_Net_Wrapper_Utilities.AN2K_Struct)An2k_Net_Wrapper_Utilities.An2k_Utils
+                    .MarshalToStruct(pAnsiNist, typeof(An2k_Net_Wrapper_Utilities.AN2K_Struct));
 
                 IntPtr pFileBuffer = IntPtr.Zero;
                 IntPtr ppFileBuffer = An2k_Utils.MarshalToPointer(pFileBuffer);

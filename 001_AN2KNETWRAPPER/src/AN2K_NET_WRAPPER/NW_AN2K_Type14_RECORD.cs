@@ -97,8 +97,8 @@ namespace AN2K_NET_WRAPPER
                         // Labels are taken in order and the loop stops at the first slot whose
                         // first byte is zero. For example, if slots 0 and 1 are set and slot 2
                         // starts with a zero byte, only two labels are returned and slots 3 to 5
-                        // are ignored, whatever they hold. Each label always takes all three bytes
-                        // as characters.
+                        // are ignored, whatever they hold. Each label takes its three bytes as
+                        // characters, less the NULs that pad it.
                         for (int i = 0; i < 6; i++)
                         {
                             if (AllLabels[i * 3] > 0)
@@ -107,7 +107,7 @@ namespace AN2K_NET_WRAPPER
                                 curLabel += (char)AllLabels[i * 3];
                                 curLabel += (char)AllLabels[i * 3 + 1];
                                 curLabel += (char)AllLabels[i * 3 + 2];
-                                finger_position_list.Add(curLabel);
+                                finger_position_list.Add(curLabel.TrimEnd('\0'));
                             }
                             else
                                 break;

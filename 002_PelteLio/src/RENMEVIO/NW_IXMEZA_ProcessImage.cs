@@ -371,6 +371,14 @@ namespace RENMEVIO
         }
         public void NW_IXMEZA_ReleaseRotationBuffer1000DPI()
         {
+            // The native side is told first, so it never holds the freed buffer.
+            IXMEZAdll_NetWrapper.IXMEZA_SetRotationBuffer1000DPI(IntPtr.Zero, 0);
+            if (IXMEZA_Globals.RotationBuffer1000Dpi != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(IXMEZA_Globals.RotationBuffer1000Dpi);
+            }
+            IXMEZA_Globals.RotationBuffer1000Dpi = IntPtr.Zero;
+            IXMEZA_Globals.RotationBufferSize = 0;
         }
 
         /// <summary>
