@@ -335,8 +335,7 @@ static void set_image(RECORD *r, const unsigned char *img, int size, int w, int 
 static void get_image(RECORD *r, unsigned char **img, int *size, int *w, int *h, double *ppmm)
 {
     int slc = get_int(r, 8, 0), hps = get_int(r, 9, 0);
-    if (img) *img = get_copy(r, 999, size, 0);
-    else *size = find(r, 999) ? find(r, 999)->len : 0;
+    *img = get_copy(r, 999, size, 0);
     *w = get_int(r, 6, 0);
     *h = get_int(r, 7, 0);
     *ppmm = slc == 2 ? hps / 10.0 : slc == 1 ? hps / 25.4 : 0;
@@ -345,6 +344,37 @@ static void get_image(RECORD *r, unsigned char **img, int *size, int *w, int *h,
 static int bad_image(const void *img, int size, int w, int h)
 {
     return size < 0 || (size > 0 && !img) || w < 0 || h < 0 || w > 65535 || h > 65535;
+}
+
+/* A Type-14 or 15 record: IMP, SRC, capture date, the image fields, CGA, BPX, the position
+   (FGP or PLP) and COM. */
+static RECORD *image_record(int type, const unsigned char *img, int size, int w, int h, int depth,
+                            double ppmm, const char *comp, int imp, const char *src,
+                            const char *com, const char *pos)
+{
+    RECORD *r;
+    if (!known_comp(comp) || !pos || !*pos || bad_image(img, size, w, h) || ppmm < 0) return NULL;
+    r = new_record(type);
+    set_int(r, 3, imp);
+    set_str(r, 4, src);
+    set_today(r, 5);
+    set_image(r, img, size, w, h, ppmm);
+    set_str(r, 11, comp);
+    set_int(r, 12, depth);
+    set_str(r, 13, pos);
+    set_str(r, 20, com);
+    return r;
+}
+
+static void get_image_record(RECORD *r, unsigned char **img, int *size, int *w, int *h, int *depth,
+                             double *ppmm, char *comp, int *imp, char *src, char *com)
+{
+    get_image(r, img, size, w, h, ppmm);
+    *depth = get_int(r, 12, 0);
+    get_str(r, 11, comp, 10);
+    *imp = get_int(r, 3, 0);
+    get_str(r, 4, src, 44);
+    get_str(r, 20, com, 136);
 }
 
 /* ---------------------------------------------------------------- Type-1 */
@@ -515,18 +545,8 @@ int image2ETFStype_14(RECORD **out, const unsigned char *img, int size, int w, i
                       double ppmm, const char *comp, int imp, const char *src, const char *com,
                       const char *fgp, LIST *amp, LIST *seg, LIST *nqm, LIST *sqm, LIST *fqm)
 {
-    RECORD *r;
-    if (!out || !known_comp(comp) || !fgp || !*fgp || bad_image(img, size, w, h) || ppmm < 0)
-        return BAD_PARAMETER;
-    r = new_record(14);
-    set_int(r, 3, imp);
-    set_str(r, 4, src);
-    set_today(r, 5);
-    set_image(r, img, size, w, h, ppmm);
-    set_str(r, 11, comp);
-    set_int(r, 12, depth);
-    set_str(r, 13, fgp);
-    set_str(r, 20, com);
+    RECORD *r = out ? image_record(14, img, size, w, h, depth, ppmm, comp, imp, src, com, fgp) : NULL;
+    if (!r) return BAD_PARAMETER;
     set_lists14(r, amp, seg, nqm, sqm, fqm);
     *out = r;
     return OK;
@@ -548,12 +568,7 @@ int Get_EFTStype14_Info(RECORD *r, unsigned char **img, int *size, int *w, int *
     ITEMS it[MAX_SUB];
     int n;
     if (!r || r->type != 14) return BAD_PARAMETER;
-    get_image(r, img, size, w, h, ppmm);
-    *depth = get_int(r, 12, 0);
-    get_str(r, 11, comp, 10);
-    *imp = get_int(r, 3, 0);
-    get_str(r, 4, src, 44);
-    get_str(r, 20, com, 136);
+    get_image_record(r, img, size, w, h, depth, ppmm, comp, imp, src, com);
     /* Six three-byte finger positions, each padded with NULs. */
     memset(fgp, 0, 18);
     n = split(r, 13, it);
@@ -572,18 +587,8 @@ int image2ETFStype_15(RECORD **out, const unsigned char *img, int size, int w, i
                       double ppmm, const char *comp, int imp, const char *src, const char *com,
                       const char *plp, LIST *pqm)
 {
-    RECORD *r;
-    if (!out || !known_comp(comp) || !plp || !*plp || bad_image(img, size, w, h) || ppmm < 0)
-        return BAD_PARAMETER;
-    r = new_record(15);
-    set_int(r, 3, imp);
-    set_str(r, 4, src);
-    set_today(r, 5);
-    set_image(r, img, size, w, h, ppmm);
-    set_str(r, 11, comp);
-    set_int(r, 12, bpp);
-    set_str(r, 13, plp);
-    set_str(r, 20, com);
+    RECORD *r = out ? image_record(15, img, size, w, h, bpp, ppmm, comp, imp, src, com, plp) : NULL;
+    if (!r) return BAD_PARAMETER;
     list_to_field(r, 24, pqm, ALT_ITEMS);
     *out = r;
     return OK;
@@ -601,12 +606,7 @@ int Get_EFTStype15_Info(RECORD *r, unsigned char **img, int *size, int *w, int *
                         double *ppmm, char *comp, int *imp, char *src, char *com, char *plp, LIST **pqm)
 {
     if (!r || r->type != 15) return BAD_PARAMETER;
-    get_image(r, img, size, w, h, ppmm);
-    *bpp = get_int(r, 12, 0);
-    get_str(r, 11, comp, 10);
-    *imp = get_int(r, 3, 0);
-    get_str(r, 4, src, 44);
-    get_str(r, 20, com, 136);
+    get_image_record(r, img, size, w, h, bpp, ppmm, comp, imp, src, com);
     get_str(r, 13, plp, 10);
     *pqm = field_to_list(r, 24, ALT_ITEMS);
     return OK;

@@ -117,20 +117,16 @@ public class AnsiNistTests
         Assert.Equal(19.69f, an.Info.NominalTXRes);
     }
 
-    [Fact]
-    public void Type2_GivesBackDeviceAndAmputations()
+    static void AssertType2(NW_AN2K_Type2_StoredInfo info)
     {
-        var info = Type2().Info;
         Assert.Equal("ACME", info.Mak);
         Assert.Equal("Slap-4", info.Modl);
         Assert.Equal("SN-12345", info.SerNo);
         Assert.Equal(new[] { "7 XX", "10 UP" }, info.amp_list.Select(a => a.fing_id + " " + a.amp_code));
     }
 
-    [Fact]
-    public void Type4_GivesBackImageAndHeader()
+    static void AssertType4(NW_AN2K_Type4_StoredInfo info)
     {
-        var info = Type4().Info;
         Assert.Equal(Image(40, 30, 1), info.ImagePtr);
         Assert.Equal(1200, info.ImageSize);
         Assert.Equal(1, info.ImageImpression);
@@ -150,10 +146,8 @@ public class AnsiNistTests
         Assert.Equal(IntPtr.Zero, rec.RecPtr);
     }
 
-    [Fact]
-    public void Type14_GivesBackImageAndAllFiveLists()
+    static void AssertType14(NW_AN2K_Type14_StoredInfo info)
     {
-        var info = Type14().Info;
         Assert.Equal(Image(80, 50, 2), info.ImagePtr);
         Assert.Equal(4000, info.ImageSize);
         Assert.Equal((80, 50, 8, 20.0), (info.w, info.h, info.PixelDepth, info.Resolution_ppmm));
@@ -185,19 +179,33 @@ public class AnsiNistTests
         Assert.Equal("four fingers", info.comment);
     }
 
-    [Fact]
-    public void Type15_GivesBackPalmAndUpdate()
+    static void AssertType15(NW_AN2K_Type15_StoredInfo info)
     {
-        var rec = Type15();
-        var info = rec.Info;
         Assert.Equal(Image(60, 60, 3), info.ImagePtr);
         Assert.Equal((60, 60, 8, 20.0, 1), (info.w, info.h, info.PixelDepth, info.Resolution_ppmm, info.ImageImpression));
         Assert.Equal(("ORIG00001", "palm", "21", "NONE"), (info.source_str, info.comment, info.PalmPosition, info.ImageCompression));
         Assert.Equal(new[] { "21 90 300 2" }, info.palm_quality_list.Select(q => $"{q.PalmID} {q.quality} {q.Vendor_ID} {q.Algorithm_ID}"));
+    }
 
+    [Fact]
+    public void Type2_GivesBackDeviceAndAmputations() { AssertType2(Type2().Info); }
+
+    [Fact]
+    public void Type4_GivesBackImageAndHeader() { AssertType4(Type4().Info); }
+
+    [Fact]
+    public void Type14_GivesBackImageAndAllFiveLists() { AssertType14(Type14().Info); }
+
+    [Fact]
+    public void Type15_GivesBackPalm() { AssertType15(Type15().Info); }
+
+    [Fact]
+    public void Type15_UpdateReplacesImageAndQualities()
+    {
+        var rec = Type15();
         Assert.Equal(0, rec.NW_UpdateETFStype_15(Image(20, 30, 4), 600, 20, 30, 39.4,
             new List<NW_AN2K_PALM_QUAL> { new NW_AN2K_PALM_QUAL(22, 10, 1, 1) }));
-        info = rec.Info;
+        var info = rec.Info;
         Assert.Equal(Image(20, 30, 4), info.ImagePtr);
         Assert.Equal((20, 30, 39.4), (info.w, info.h, info.Resolution_ppmm));
         Assert.Equal(22, info.palm_quality_list.Single().PalmID);
@@ -250,13 +258,10 @@ public class AnsiNistTests
         Assert.Equal("TCN-0001", read.Info.TransactionControl);
         var list = read.NW_GetRecordsList();
         Assert.Equal(5, list.Count);
-        Assert.Equal("SN-12345", new NW_AN2K_Type2_RECORD { RecPtr = list[1].RecPtr }.Info.SerNo);
-        Assert.Equal(Image(40, 30, 1), new NW_AN2K_Type4_RECORD { RecPtr = list[2].RecPtr }.Info.ImagePtr);
-        var t14 = new NW_AN2K_Type14_RECORD { RecPtr = list[3].RecPtr }.Info;
-        Assert.Equal(Image(80, 50, 2), t14.ImagePtr);
-        Assert.Equal(2, t14.segmentation_list.Count);
-        Assert.Equal(65535, t14.alternate_quality_list.Single().Vendor_ID);
-        Assert.Equal("21", new NW_AN2K_Type15_RECORD { RecPtr = list[4].RecPtr }.Info.PalmPosition);
+        AssertType2(new NW_AN2K_Type2_RECORD { RecPtr = list[1].RecPtr }.Info);
+        AssertType4(new NW_AN2K_Type4_RECORD { RecPtr = list[2].RecPtr }.Info);
+        AssertType14(new NW_AN2K_Type14_RECORD { RecPtr = list[3].RecPtr }.Info);
+        AssertType15(new NW_AN2K_Type15_RECORD { RecPtr = list[4].RecPtr }.Info);
     }
 
     [Fact]
