@@ -159,7 +159,7 @@ static void *get_copy(RECORD *r, int tag, int *len, int nul)
     return p;
 }
 
-#define MAX_SUB 32
+#define MAX_SUB 128
 #define MAX_ITEM 5
 #define ITEM_LEN 64
 typedef char ITEMS[MAX_ITEM][ITEM_LEN];
