@@ -245,16 +245,20 @@ public class AnsiNistTests
         Assert.Throws<Exception>(() => an.NW_delete_ANSI_NIST_record(2));
     }
 
-    [Fact]
-    public void FullTransaction_WrittenReadBackAndListed_GivesBackEveryValue()
+    static NW_AN2K_ANSI_NIST FullTransaction()
     {
         var an = NewTransaction();
         an.NW_insert_ANSI_NIST_record_ETFS(Type2(), 1);
         an.NW_insert_ANSI_NIST_record_ETFS(Type4(), 2);
         an.NW_insert_ANSI_NIST_record_ETFS(Type14(), 3);
         an.NW_insert_ANSI_NIST_record_ETFS(Type15(), 4);
+        return an;
+    }
 
-        var read = new NW_AN2K_ANSI_NIST(an.Buffer.ToArray());
+    [Fact]
+    public void FullTransaction_WrittenReadBackAndListed_GivesBackEveryValue()
+    {
+        var read = new NW_AN2K_ANSI_NIST(FullTransaction().Buffer.ToArray());
         Assert.Equal("TCN-0001", read.Info.TransactionControl);
         var list = read.NW_GetRecordsList();
         Assert.Equal(5, list.Count);
@@ -267,13 +271,9 @@ public class AnsiNistTests
     [Fact]
     public void WrittenBytes_HaveEachLenEqualToItsRecordAndTheSeparatorsInPlace()
     {
-        var an = NewTransaction();
-        an.NW_insert_ANSI_NIST_record_ETFS(Type2(), 1);
-        an.NW_insert_ANSI_NIST_record_ETFS(Type4(), 2);
-        an.NW_insert_ANSI_NIST_record_ETFS(Type14(), 3);
-        byte[] b = an.Buffer;
+        byte[] b = FullTransaction().Buffer;
         int pos = 0;
-        foreach (int type in new[] { 1, 2, 4, 14 })
+        foreach (int type in new[] { 1, 2, 4, 14, 15 })
         {
             int len;
             if (type == 4)
@@ -288,12 +288,13 @@ public class AnsiNistTests
                 len = int.Parse(head.Substring(head.IndexOf(':') + 1).Split('\x1D')[0]);
                 Assert.Equal(0x1C, b[pos + len - 1]);
                 string fields = Encoding.ASCII.GetString(b, pos, len - 1);
-                if (type != 14)
+                if (type < 14)
                     Assert.All(fields.Split('\x1D'), f => Assert.StartsWith(type + ".", f));
             }
             pos += len;
         }
         Assert.Equal(b.Length, pos);
         Assert.Contains("14.999:", Encoding.ASCII.GetString(b));
+        Assert.Contains("15.999:", Encoding.ASCII.GetString(b));
     }
 }
