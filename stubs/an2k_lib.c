@@ -304,21 +304,22 @@ int rec_copy(RECORD *dst, RECORD *src)
     return OK;
 }
 
+/* The binary code of a compression name, or -1 for a name not in the table. */
+static int comp_index(const char *name)
+{
+    for (int i = 0; i < (int)(sizeof COMP_NAMES / sizeof *COMP_NAMES); i++)
+        if (name && !strcmp(name, COMP_NAMES[i])) return i;
+    return -1;
+}
+
 static int comp_code(RECORD *r, int tag)
 {
     char name[16];
     get_str(r, tag, name, sizeof name);
-    for (int i = 0; i < (int)(sizeof COMP_NAMES / sizeof *COMP_NAMES); i++)
-        if (!strcmp(name, COMP_NAMES[i])) return i;
-    return atoi(name);
+    return comp_index(name) >= 0 ? comp_index(name) : atoi(name);
 }
 
-static int known_comp(const char *name)
-{
-    for (int i = 0; i < (int)(sizeof COMP_NAMES / sizeof *COMP_NAMES); i++)
-        if (name && !strcmp(name, COMP_NAMES[i])) return 1;
-    return 0;
-}
+static int known_comp(const char *name) { return comp_index(name) >= 0; }
 
 /* Image and resolution fields shared by Types 14 and 15: HLL, VLL, SLC, HPS, VPS and DAT. The
    resolution is kept in pixels per centimetre (SLC 2). */
@@ -379,6 +380,17 @@ static void get_image_record(RECORD *r, unsigned char **img, int *size, int *w, 
 
 /* ---------------------------------------------------------------- Type-1 */
 
+int UpdateETFStype_1(RECORD *r, float nsr, float ntr)
+{
+    char t[16];
+    if (!r || r->type != 1) return BAD_PARAMETER;
+    sprintf(t, "%05.2f", nsr);
+    set_str(r, 11, t);
+    sprintf(t, "%05.2f", ntr);
+    set_str(r, 12, t);
+    return OK;
+}
+
 int Create_ANSI_NIST(ANSI_NIST **out, int Version, const char *tot, int pry, const char *dai,
                      const char *ori, const char *tcn, const char *tcr, float nsr, float ntr,
                      const char *dom)
@@ -397,10 +409,7 @@ int Create_ANSI_NIST(ANSI_NIST **out, int Version, const char *tot, int pry, con
     set_str(r, 8, ori);
     set_str(r, 9, tcn);
     set_str(r, 10, tcr);
-    sprintf(t, "%05.2f", nsr);
-    set_str(r, 11, t);
-    sprintf(t, "%05.2f", ntr);
-    set_str(r, 12, t);
+    UpdateETFStype_1(r, nsr, ntr);
     set_str(r, 13, dom);
     *out = calloc(1, sizeof(ANSI_NIST));
     (*out)->num_records = 1;
@@ -427,17 +436,6 @@ int GetEFTSType1_Info(RECORD *r, int *ver, char *tot, int *pry, char **dai, int 
     get_str(r, 12, t, sizeof t);
     *ntr = (float)atof(t);
     *dom = get_copy(r, 13, dom_len, 1);
-    return OK;
-}
-
-int UpdateETFStype_1(RECORD *r, float nsr, float ntr)
-{
-    char t[16];
-    if (!r || r->type != 1) return BAD_PARAMETER;
-    sprintf(t, "%05.2f", nsr);
-    set_str(r, 11, t);
-    sprintf(t, "%05.2f", ntr);
-    set_str(r, 12, t);
     return OK;
 }
 
