@@ -134,6 +134,13 @@ public class SegmentationTests
         proc.NW_IXMEZA_ReleaseRotationBuffer1000DPI();
         Assert.Equal(IntPtr.Zero, IXMEZA_Globals.RotationBuffer1000Dpi);
         Assert.Equal(0u, IXMEZA_Globals.RotationBufferSize);
+
+        // A size that can't be allocated leaves no freed buffer behind to be freed again.
+        Assert.Equal(0, proc.NW_IXMEZA_SetRotationBuffer1000DPI(1024));
+        Assert.Throws<Exception>(() => proc.NW_IXMEZA_SetRotationBuffer1000DPI(uint.MaxValue));
+        Assert.Equal(IntPtr.Zero, IXMEZA_Globals.RotationBuffer1000Dpi);
+        Assert.Equal(0, proc.NW_IXMEZA_SetRotationBuffer1000DPI(1024));
+        proc.NW_IXMEZA_ReleaseRotationBuffer1000DPI();
     }
 
     [Fact]

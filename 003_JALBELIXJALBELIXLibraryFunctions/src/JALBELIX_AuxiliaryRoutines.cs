@@ -66,6 +66,7 @@ namespace JALBELIX.JALBELIX_LibraryFunctions
 					Marshal.FreeHGlobal( DataNative );
 				}
 			} catch (Exception e) {
+				Marshal.FreeHGlobal( DataNative );
 				JALBELIX_Defines.JALBELIX_ErrorCodesDefines.JALBELIX_ErrorCodes.JALBELIX_ERROR_CODE_EXCEPTION_STRING = "LORVAZA_ReadUserData: " + e.Message;
 				RetVal = (int) JALBELIX_Defines.JALBELIX_ErrorCodesDefines.JALBELIX_ERROR_CODE.JALBELIX_ERR_EXCEP;
 			}
@@ -84,7 +85,7 @@ namespace JALBELIX.JALBELIX_LibraryFunctions
 		{
 			int RetVal;
 
-          	IntPtr DataNative;
+          	IntPtr DataNative = IntPtr.Zero;
 
 			try {
 				// A null array or one shorter than Size returns the null-pointer code before any
@@ -105,6 +106,7 @@ namespace JALBELIX.JALBELIX_LibraryFunctions
 				RetVal = JALBELIX_DLL_WRAPPER.LORVAZA_WriteUserData( Address, Size, DataNative );
 				Marshal.FreeHGlobal( DataNative );
 			} catch (Exception e) {
+				Marshal.FreeHGlobal( DataNative );
 				JALBELIX_Defines.JALBELIX_ErrorCodesDefines.JALBELIX_ErrorCodes.JALBELIX_ERROR_CODE_EXCEPTION_STRING = "JALBELIX_WriteUserData: " + e.Message;
 				RetVal = (int) JALBELIX_Defines.JALBELIX_ErrorCodesDefines.JALBELIX_ERROR_CODE.JALBELIX_ERR_EXCEP;
 			}

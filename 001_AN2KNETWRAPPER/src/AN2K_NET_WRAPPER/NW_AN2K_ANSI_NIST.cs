@@ -153,12 +153,13 @@ namespace AN2K_NET_WRAPPER
                     ERROR_COUNTER = 6;
                     Marshal.FreeHGlobal(BufPtr);
                     ERROR_COUNTER = 7;
+                    Marshal.FreeHGlobal(Ptr1);
                     // This reads back the tree address that the reader stored in the Ptr2 slot.
                     Ptr1 = (IntPtr)An2k_Utils.MarshalToStruct(Ptr2, typeof(IntPtr));
                     if (Ptr1 == IntPtr.Zero)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_AN2K_ANSI_NIST_StoredInfo, Low Level: Unable to read buffer";
-                        Marshal.FreeHGlobal(BufPtr);
+                        Marshal.FreeHGlobal(Ptr2);
                         return null;
                     }
                     ERROR_COUNTER = 10;
@@ -299,10 +300,12 @@ namespace AN2K_NET_WRAPPER
                     ERROR_COUNTER = 23;
                     ERROR_COUNTER = 24;
                     // On failure the TransactionType block and the pointer slots are not read;
-                    // only the message is set.
+                    // they are freed and only the message is set.
                     if (RetVal != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_AN2K_ANSI_NIST_StoredInfo, Low Level GetEFTSType1_Info. Code error was: " + RetVal;
+                        Marshal.FreeHGlobal(TransactionTypePtr); Marshal.FreeHGlobal(DestinationAgencyPtr); Marshal.FreeHGlobal(OriginatingAgencyPtr);
+                        Marshal.FreeHGlobal(TransactionControlPtr); Marshal.FreeHGlobal(TransactionControlRefPtr); Marshal.FreeHGlobal(DomainPtr);
                         return null;
                     }
                     ERROR_COUNTER = 25;
@@ -444,6 +447,7 @@ namespace AN2K_NET_WRAPPER
                     return RetVal;
                 }
                 Marshal.FreeHGlobal(BufPtr);
+                Marshal.FreeHGlobal(Ptr1);
                 Ptr1 = (IntPtr)An2k_Utils.MarshalToStruct(Ptr2, typeof(IntPtr));
                 if (Ptr1 == IntPtr.Zero)
                 {
@@ -500,12 +504,13 @@ namespace AN2K_NET_WRAPPER
                 if (RetVal != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_UpdateETFStype_1, Low Level: Unable to write buffer";
-                    Marshal.FreeHGlobal(BufPtr);
+                    Marshal.FreeHGlobal(AnsiBufPtr);
                     return RetVal;
                 }
                 // This reads back the buffer address that write_ANSI_NIST_2_buffer stored in the
                 // slot.
                 BufPtr = (IntPtr)An2k_Utils.MarshalToStruct(AnsiBufPtr, typeof(IntPtr));
+                Marshal.FreeHGlobal(AnsiBufPtr);
                 // Buffer is replaced only after a successful write, so on earlier failures it
                 // keeps its old bytes. The native copy is then released.
                 Buffer = new byte[BufferSize];
@@ -582,6 +587,7 @@ namespace AN2K_NET_WRAPPER
                     int NumberOfRecords = ansi_nist.num_records;
                     IntPtr Ptr3 = Marshal.ReadIntPtr(Ptr1);
                     An2kdll_NetWrapper.free_ANSI_NIST(Ptr3);                    
+                    Marshal.FreeHGlobal(Ptr1);
 
                     return NumberOfRecords;
                 }
@@ -683,19 +689,23 @@ namespace AN2K_NET_WRAPPER
                 // The tree is freed before the result check, so it is released on success and on a
                 // write failure alike.
                 An2kdll_NetWrapper.free_ANSI_NIST(Ptr3);
+                Marshal.FreeHGlobal(PtrPtr);
                 ERROR_COUNTER = 15;
                 if (RetVal != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
+                    Marshal.FreeHGlobal(PtrPtr_AnsiBuf);
                     return RetVal;
                 }
                 ERROR_COUNTER = 16;
                 AnsiBufPtr = (IntPtr)An2k_Utils.MarshalToStruct(PtrPtr_AnsiBuf, typeof(IntPtr));
+                Marshal.FreeHGlobal(PtrPtr_AnsiBuf);
                 ERROR_COUNTER = 17;
                 // Exactly BufferSize bytes are copied, so the managed array is sized from the
                 // native result, not from any estimate.
                 BinaryBuffer = new byte[BufferSize];
                 ERROR_COUNTER = 18;
                 Marshal.Copy(AnsiBufPtr, BinaryBuffer, 0, BufferSize);
+                An2kdll_NetWrapper.free_ANSI_NIST_buffer(AnsiBufPtr);
                 ERROR_COUNTER = 19;
             }
             catch (Exception e)
@@ -763,7 +773,7 @@ namespace AN2K_NET_WRAPPER
                 RetVal = An2kdll_NetWrapper.search_ANSI_NIST_record(ppList, RecordType, ref ansi_nist);
                 if (RetVal != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
-                    IntPtr Ptr3 = Marshal.ReadIntPtr(PtrPtr);
+                    IntPtr Ptr3 = PtrAnsi;
                     An2kdll_NetWrapper.free_ANSI_NIST(Ptr3);
                     Marshal.FreeHGlobal(ppList);
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_search_ANSI_NIST_record, Low level: search_ANSI_NIST_record() returned " + RetVal;
@@ -773,7 +783,7 @@ namespace AN2K_NET_WRAPPER
                 pList = (IntPtr)An2k_Utils.MarshalToStruct(ppList, typeof(IntPtr));
                 if (pList == IntPtr.Zero)
                 {
-                    IntPtr Ptr3 = Marshal.ReadIntPtr(PtrPtr);
+                    IntPtr Ptr3 = PtrAnsi;
                     An2kdll_NetWrapper.free_ANSI_NIST(Ptr3);
                     Marshal.FreeHGlobal(ppList);
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_search_ANSI_NIST_record: pList null ptr";
@@ -785,7 +795,7 @@ namespace AN2K_NET_WRAPPER
                 // No match is reported as an exception, not as an empty list.
                 if (list.records == IntPtr.Zero || list.num_records == 0)
                 {
-                    IntPtr Ptr3 = Marshal.ReadIntPtr(PtrPtr);
+                    IntPtr Ptr3 = PtrAnsi;
                     An2kdll_NetWrapper.free_ANSI_NIST(Ptr3);
                     An2kdll_NetWrapper.free_ANSI_NIST_record_list(pList);
                     Marshal.FreeHGlobal(ppList);
@@ -809,7 +819,7 @@ namespace AN2K_NET_WRAPPER
                     AN2K_Record Record = (AN2K_Record)An2k_Utils.MarshalToStruct(
                         recFirstPtr, typeof(AN2K_Record));
                     AN2K_Record outRecord = new An2k_Net_Wrapper_Utilities.AN2K_Record();
-                    // Each record is duplicated with rec_copy before the tree is freed at 744, so
+                    // Each record is duplicated with rec_copy before the tree is freed below, so
                     // each returned NW_AN2K_RECORD holds its own copy rather than a pointer into
                     // freed memory.
                     An2k_Net_Wrapper_Utilities.An2kdll_NetWrapper.rec_copy(ref outRecord, ref Record);
@@ -820,7 +830,7 @@ namespace AN2K_NET_WRAPPER
                     RecordList.Add(AnsiRecord);
                     Marshal.FreeHGlobal(RecPtr);
                 }
-                IntPtr Ptr4 = Marshal.ReadIntPtr(PtrPtr);
+                IntPtr Ptr4 = PtrAnsi;
                 An2kdll_NetWrapper.free_ANSI_NIST(Ptr4);
                 // The list and the tree are released separately, since the list is its own native
                 // allocation.
@@ -1029,6 +1039,7 @@ namespace AN2K_NET_WRAPPER
 
                 /* Got the an2k buffer pointed by pFileBuffer */
                 RetVal = An2kdll_NetWrapper.write_ANSI_NIST_2_buffer(pFileBuffer, out BufferSize, ref ansi_nist);
+                Marshal.FreeHGlobal(ppAnsiNist);
 
                 for (int i = 0; i < Position; i++)
                 {
@@ -1036,7 +1047,7 @@ namespace AN2K_NET_WRAPPER
                     An2kdll_NetWrapper.free_ANSI_NIST_record(Ptr);
                 }
 
-                for (int i = Position + 1; i < (ansi_nist.num_records - 1); i++)
+                for (int i = Position + 1; i < ansi_nist.num_records; i++)
                 {
                     IntPtr Ptr = Marshal.ReadIntPtr(ansi_nist.records, i * IntPtr.Size);
                     An2kdll_NetWrapper.free_ANSI_NIST_record(Ptr);
@@ -1046,12 +1057,14 @@ namespace AN2K_NET_WRAPPER
                 // The serialization result is checked only after the record loops above.
                 if (RetVal != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
+                    Marshal.FreeHGlobal(pFileBuffer);
                     return RetVal;
                 }
 
                 // On success the whole BinaryBuffer is replaced by the re-serialized bytes,
                 // BufferSize long, and the native buffer is released.
                 BufPtr = Marshal.ReadIntPtr(pFileBuffer);
+                Marshal.FreeHGlobal(pFileBuffer);
                 BinaryBuffer = new byte[BufferSize];
                 Marshal.Copy(BufPtr, BinaryBuffer, 0, BufferSize);
                 An2kdll_NetWrapper.free_ANSI_NIST_buffer(BufPtr);
@@ -1147,11 +1160,12 @@ namespace AN2K_NET_WRAPPER
                 if (RetVal != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_delete_ANSI_NIST_record, Low Level: Unable to write buffer";
-                    Marshal.FreeHGlobal(pFileBuffer);
+                    Marshal.FreeHGlobal(ppFileBuffer);
                     return RetVal;
                 }
 
                 pFileBuffer = (IntPtr)An2k_Utils.MarshalToStruct(ppFileBuffer, typeof(IntPtr));
+                Marshal.FreeHGlobal(ppFileBuffer);
                 // Buffer is replaced with exactly BufferSize bytes only when the write succeeded.
                 Buffer = new byte[BufferSize];
                 Marshal.Copy(pFileBuffer, Buffer, 0, BufferSize);

@@ -79,8 +79,13 @@ namespace AN2K_NET_WRAPPER
                         {
 
                             NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Get_EFTStype14_Info returned: " + nRes;
-                            // On a native failure, null is returned and the error code is kept in
-                            // the shared exception string for the caller to inspect.
+                            // On a native failure, the buffers and slots are freed, null is returned
+                            // and the error code is kept in the shared exception string for the
+                            // caller to inspect.
+                            Marshal.FreeHGlobal(pImageCompression); Marshal.FreeHGlobal(pSource_str); Marshal.FreeHGlobal(pComment);
+                            Marshal.FreeHGlobal(pFinger_position); Marshal.FreeHGlobal(pImagePtrPtr); Marshal.FreeHGlobal(pAmpPtrPtr);
+                            Marshal.FreeHGlobal(pSegPtrPtr); Marshal.FreeHGlobal(pQualityPtrPtr); Marshal.FreeHGlobal(pAltQualPtrPtr);
+                            Marshal.FreeHGlobal(pAltQual2PtrPtr);
                             return null;
                         }
 
@@ -139,7 +144,7 @@ namespace AN2K_NET_WRAPPER
                             amp_list = new AN2K_FingerAmpList();
                             amp_list.num_fingers = 0;
                             AmpsList = new List<NW_AN2K_FING_AMP>();
-
+                            Marshal.FreeHGlobal(pAmpPtrPtr);
                             
                         }
 
@@ -162,6 +167,7 @@ namespace AN2K_NET_WRAPPER
                             seg_list = new AN2K_FourFingBound();
                             seg_list.num_fingers = 0;
                             SegsList = new List<NW_AN2K_FING_SEGMENT>();
+                            Marshal.FreeHGlobal(pSegPtrPtr);
                         }
 
                         // The same order is used for the NFIQ quality list.
@@ -181,6 +187,7 @@ namespace AN2K_NET_WRAPPER
                             qual_list = new AN2K_FourFingerQuality();
                             qual_list.num_fingers = 0;
                             NFIQList = new List<NW_AN2K_FING_QUALITY>();
+                            Marshal.FreeHGlobal(pQualityPtrPtr);
                         }
 
 
@@ -203,6 +210,7 @@ namespace AN2K_NET_WRAPPER
                             altqual_list = new AN2K_AlternateQualityList();
                             altqual_list.num_fingers = 0;
                             SegQualList = new List<NW_AN2K_ALT_QUAL>();
+                            Marshal.FreeHGlobal(pAltQualPtrPtr);
                         }
 
 
@@ -223,7 +231,7 @@ namespace AN2K_NET_WRAPPER
                             altqual2_list = new AN2K_AlternateQualityList();
                             altqual2_list.num_fingers = 0;
                             AltQualList = new List<NW_AN2K_ALT_QUAL>();
-
+                            Marshal.FreeHGlobal(pAltQual2PtrPtr);
                         }
 
 
@@ -551,18 +559,22 @@ namespace AN2K_NET_WRAPPER
 
                 if (psMem_alt_qual_list.num_fingers > 0)
                     An2k_Utils.FreeAllocatedMemForList(psMem_alt_qual_list.fingers, psMem_alt_qual_list.num_fingers);
-
+                // The marshalled list structs; a list not supplied left its pointer at zero.
+                Marshal.FreeHGlobal(pAmpList_ptr); Marshal.FreeHGlobal(pSegmList_ptr); Marshal.FreeHGlobal(pFingQualList_ptr);
+                Marshal.FreeHGlobal(pSegQualList_ptr); Marshal.FreeHGlobal(pAltQualList_ptr);
 
                 // The native result is checked only after cleanup, so a failure does not skip
                 // releasing the inputs.
                 if (nRes != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Error in low level image2ETFStype_14 function";
+                    Marshal.FreeHGlobal(pRecPtr);
                     return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                 }
 
                 //Read the pointer from pRecPtr to RecPtr
                 RecPtr = Marshal.ReadIntPtr(pRecPtr);
+                Marshal.FreeHGlobal(pRecPtr);
                 // RecPtr is replaced only after a successful call. A zero value read back is
                 // reported as a failure.
                 if (RecPtr == IntPtr.Zero)
@@ -778,7 +790,9 @@ namespace AN2K_NET_WRAPPER
 
                 if (psMem_alt_qual_list.num_fingers > 0)
                     An2k_Utils.FreeAllocatedMemForList(psMem_alt_qual_list.fingers, psMem_alt_qual_list.num_fingers);
-
+                // The marshalled list structs; a list not supplied left its pointer at zero.
+                Marshal.FreeHGlobal(pAmpList_ptr); Marshal.FreeHGlobal(pSegmList_ptr); Marshal.FreeHGlobal(pFingQualList_ptr);
+                Marshal.FreeHGlobal(pSegQualList_ptr); Marshal.FreeHGlobal(pAltQualList_ptr);
 
                 if (nRes != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {

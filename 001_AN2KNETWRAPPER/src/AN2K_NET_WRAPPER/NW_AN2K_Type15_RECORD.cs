@@ -77,6 +77,9 @@ namespace AN2K_NET_WRAPPER
                             // The message names the Type14 call although this getter calls
                             // Get_EFTStype15_Info.
                             NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Get_EFTStype14_Info returned: " + res;
+                            System.Runtime.InteropServices.Marshal.FreeHGlobal(pin_out_image_ptr); System.Runtime.InteropServices.Marshal.FreeHGlobal(out_img_compression_ptr);
+                            System.Runtime.InteropServices.Marshal.FreeHGlobal(out_source_ptr); System.Runtime.InteropServices.Marshal.FreeHGlobal(out_comment_ptr);
+                            System.Runtime.InteropServices.Marshal.FreeHGlobal(out_PalmPos_ptr); System.Runtime.InteropServices.Marshal.FreeHGlobal(pin_list_Ptr);
                             return null;
                         }
 
@@ -100,6 +103,7 @@ namespace AN2K_NET_WRAPPER
                             list = new AN2K_PalmQualityList();
                             list.AlgorhythmsNumber = 0;
                             tempList = new List<NW_AN2K_PALM_QUAL>();
+                            System.Runtime.InteropServices.Marshal.FreeHGlobal(pin_list_Ptr);
                         }
 
                         NW_AN2K_Type15_StoredInfo imgInfo = new NW_AN2K_Type15_StoredInfo();
@@ -188,6 +192,7 @@ namespace AN2K_NET_WRAPPER
                 if (ImageCompression == null || PalmPosition == null)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Bad Image Compression or Palm Position";
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
                     return NW_AN2K_ERRORS.NW_AN2K_DLL_BAD_PARAMETER;
                 }
                 Int32 res;
@@ -200,12 +205,14 @@ namespace AN2K_NET_WRAPPER
                     if (ImagePtr.Length < ImageSize)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Number Of pixels less than ImageSize";
+                        System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_BAD_PARAMETER;
                     }
                     temp = System.Runtime.InteropServices.Marshal.AllocHGlobal(ImageSize);
                     if (temp == IntPtr.Zero)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Cannot allocate memory";
+                        System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                     }
                     System.Runtime.InteropServices.Marshal.Copy(ImagePtr, 0, temp, ImageSize);
@@ -228,6 +235,7 @@ namespace AN2K_NET_WRAPPER
                         if (!temp.Equals(IntPtr.Zero))
                             System.Runtime.InteropServices.Marshal.FreeHGlobal(temp);
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Cannot create PALM quality list";
+                        System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                     }
                     pin_palmqual_ptr = An2k_Utils.MarshalToPointer(pal);
@@ -247,13 +255,16 @@ namespace AN2K_NET_WRAPPER
                 {
                     An2k_Utils.FreeAllocatedMemForList(pal.Algorhythms, pal.AlgorhythmsNumber);
                 }
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(pin_palmqual_ptr);
                 if (res != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Error in low level image2ETFStype_15 function";
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
                     return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                 }
                 // The native call wrote the new record pointer into the slot pnt.
                 RecPtr = (IntPtr)An2k_Utils.MarshalToStruct(pnt, typeof(IntPtr));
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
                 if (RecPtr == IntPtr.Zero)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Error in low level MarshalToStruct function";
@@ -338,6 +349,7 @@ namespace AN2K_NET_WRAPPER
                 {
                     An2k_Utils.FreeAllocatedMemForList(pal.Algorhythms, pal.AlgorhythmsNumber);
                 }
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(pin_palmqual_ptr);
                 if (res != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Error in low level UpdateETFStype_15 function";

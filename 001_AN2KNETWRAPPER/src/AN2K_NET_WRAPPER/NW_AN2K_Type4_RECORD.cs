@@ -55,6 +55,7 @@ namespace AN2K_NET_WRAPPER
                         if (res != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                         {
                             NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Get_EFTStype4_Info returned: " + res;
+                            System.Runtime.InteropServices.Marshal.FreeHGlobal(pin_out_image_ptr); System.Runtime.InteropServices.Marshal.FreeHGlobal(comp_algo_ptr);
                             return null;
                         }
                         NW_AN2K_Type4_StoredInfo imgInfo = new NW_AN2K_Type4_StoredInfo();
@@ -131,11 +132,13 @@ namespace AN2K_NET_WRAPPER
         {
             try
             {
+                Int32 FingerPosition = Int32.Parse(finger_position);
                 IntPtr temp;
                 IntPtr pnt = An2k_Utils.MarshalToPointer(temp = default(IntPtr));
                 if (ImageCompression == null)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Bad Image Compression";
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
                     return NW_AN2K_ERRORS.NW_AN2K_DLL_BAD_PARAMETER;
                 }
                 Int32 res;
@@ -145,12 +148,14 @@ namespace AN2K_NET_WRAPPER
                     if (ImagePtr.Length < ImageSize)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Number Of pixels less than ImageSize";
+                        System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_BAD_PARAMETER;
                     }
                     temp = System.Runtime.InteropServices.Marshal.AllocHGlobal(ImageSize);
                     if (temp == IntPtr.Zero)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Cannot allocate memory";
+                        System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                     }
                     System.Runtime.InteropServices.Marshal.Copy(ImagePtr, 0, temp, ImageSize);
@@ -163,16 +168,18 @@ namespace AN2K_NET_WRAPPER
 
                 // The unmanaged image copy is passed to native code and is freed right after the
                 // call whatever the result.
-                res = An2kdll_NetWrapper.image2ETFStype_4(pnt, temp, ImageSize, ImageImpression, Int32.Parse(finger_position), ImageResolution, w, h, ImageCompression);
+                res = An2kdll_NetWrapper.image2ETFStype_4(pnt, temp, ImageSize, ImageImpression, FingerPosition, ImageResolution, w, h, ImageCompression);
                 if (!temp.Equals(IntPtr.Zero))
                     System.Runtime.InteropServices.Marshal.FreeHGlobal(temp);
 
                 if (res != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Error in low level image2ETFStype_4 function";
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
                     return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                 }
                 RecPtr = (IntPtr)An2k_Utils.MarshalToStruct(pnt, typeof(IntPtr));
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
                 if (RecPtr == IntPtr.Zero)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Error in low level MarshalToStruct function";
@@ -202,6 +209,8 @@ namespace AN2K_NET_WRAPPER
             {
                 IntPtr temp;
                 IntPtr pnt = An2k_Utils.MarshalToPointer(temp = default(IntPtr));
+                // The update takes the record itself, so this slot is not used.
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
                 Int32 res;
                 if ((ImagePtr != null) && ((ImageSize > 0)))
                 {

@@ -44,8 +44,9 @@ namespace AN2K_NET_WRAPPER
                         {
                             NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Get_EFTStype2_Info returned: " + ret;
 
-                            // Returning here skips the FreeHGlobal calls for the string buffers
-                            // and the pointer-to-pointer.
+                            // The string buffers and the pointer-to-pointer are freed before returning.
+                            Marshal.FreeHGlobal(Mak); Marshal.FreeHGlobal(Modl); Marshal.FreeHGlobal(SerNo);
+                            Marshal.FreeHGlobal(amp_list_ptr_ptr);
                             return null;
                         }
                         
@@ -77,6 +78,7 @@ namespace AN2K_NET_WRAPPER
                             amp_struct = new AN2K_FingerAmpList();
                             amp_struct.num_fingers = 0;
                             amplist = new List<NW_AN2K_FING_AMP>();
+                            Marshal.FreeHGlobal(amp_list_ptr_ptr);
                         }
 
 
@@ -142,6 +144,7 @@ namespace AN2K_NET_WRAPPER
                     if (amp_struct.num_fingers == 0)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Cannot create amputation list";
+                        Marshal.FreeHGlobal(recPtr);
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                     }
                     else
@@ -166,17 +169,20 @@ namespace AN2K_NET_WRAPPER
                 // there were fingers; with zero there is nothing to free.
                 if( amp_struct.num_fingers > 0)
                     An2k_Utils.FreeAllocatedMemForList(amp_struct.fingers,amp_struct.num_fingers);
+                Marshal.FreeHGlobal(amp_list_ptr);
 
                 // Failure is checked after the finger memory is freed, so that memory is released
                 // on both outcomes.
                 if (ret != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Error in low level CreateETFStype_2 function";
+                    Marshal.FreeHGlobal(recPtr);
                     return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                 }
 
                 //check the pointer is valid
                 RecPtr = (IntPtr)An2k_Utils.MarshalToStruct(recPtr, typeof(IntPtr));
+                Marshal.FreeHGlobal(recPtr);
 
                 if (RecPtr == IntPtr.Zero)
                 {
@@ -250,6 +256,7 @@ namespace AN2K_NET_WRAPPER
 
                 if (amp_struct.num_fingers > 0)
                     An2k_Utils.FreeAllocatedMemForList(amp_struct.fingers, amp_struct.num_fingers);
+                Marshal.FreeHGlobal(amp_list_ptr);
 
                 if (ret != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {

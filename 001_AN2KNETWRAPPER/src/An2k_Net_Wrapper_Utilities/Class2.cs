@@ -177,11 +177,11 @@ namespace An2k_Net_Wrapper_Utilities
                 IntPtr outerBuf = Marshal.AllocHGlobal(IntPtr.Size);
                 Marshal.Copy(TempBytes, i * IntPtr.Size, outerBuf, IntPtr.Size);
                 IntPtr innerBuf = (IntPtr)MarshalToStruct(outerBuf, typeof(IntPtr));
+                Marshal.FreeHGlobal(outerBuf);
                 AN2K_FingerSegment TempSegm = (AN2K_FingerSegment)MarshalToStruct(innerBuf, typeof(AN2K_FingerSegment));
                 NW_AN2K_FING_SEGMENT TempNet = new NW_AN2K_FING_SEGMENT(TempSegm.fing_id,(short) short.Parse(TempSegm.left_bound),
                                                     (short) short.Parse(TempSegm.right_bound),(short)short.Parse(TempSegm.top_bound),(short)short.Parse(TempSegm.bottom_bound));
                 result.Add(TempNet);
-                Marshal.FreeHGlobal(outerBuf);
             }
             return result;
         }
@@ -220,10 +220,10 @@ namespace An2k_Net_Wrapper_Utilities
                 IntPtr outerBuf = Marshal.AllocHGlobal(IntPtr.Size);
                 Marshal.Copy(TempBytes, i * IntPtr.Size, outerBuf, IntPtr.Size);
                 IntPtr innerBuf = (IntPtr)MarshalToStruct(outerBuf, typeof(IntPtr));
+                Marshal.FreeHGlobal(outerBuf);
                 AN2K_FingerQuality TempQual = (AN2K_FingerQuality)MarshalToStruct(innerBuf, typeof(AN2K_FingerQuality));
                 NW_AN2K_FING_QUALITY TempNet = new NW_AN2K_FING_QUALITY(TempQual.fing_id, (byte)byte.Parse(TempQual.quality));
                 result.Add(TempNet);
-                Marshal.FreeHGlobal(outerBuf);
             }
             return result;
         }
@@ -268,10 +268,10 @@ namespace An2k_Net_Wrapper_Utilities
                 IntPtr outerBuf = Marshal.AllocHGlobal(IntPtr.Size);
                 Marshal.Copy(TempBytes, i * IntPtr.Size, outerBuf, IntPtr.Size);
                 IntPtr innerBuf = (IntPtr)MarshalToStruct(outerBuf, typeof(IntPtr));
+                Marshal.FreeHGlobal(outerBuf);
                 AN2K_AlternateQuality TempQual = (AN2K_AlternateQuality)MarshalToStruct(innerBuf, typeof(AN2K_AlternateQuality));
                 NW_AN2K_ALT_QUAL TempNet = new NW_AN2K_ALT_QUAL(TempQual.fing_id, (byte)byte.Parse(TempQual.quality), ushort.Parse(TempQual.Vendor_ID), ushort.Parse(TempQual.Algorithm_ID));
                 result.Add(TempNet);
-                Marshal.FreeHGlobal(outerBuf);
             }
             return result;
         }
@@ -315,18 +315,18 @@ namespace An2k_Net_Wrapper_Utilities
                 IntPtr outerBuf = Marshal.AllocHGlobal(IntPtr.Size);
                 Marshal.Copy(TempBytes, i * IntPtr.Size, outerBuf, IntPtr.Size);
                 IntPtr innerBuf = (IntPtr)MarshalToStruct(outerBuf, typeof(IntPtr));
+                Marshal.FreeHGlobal(outerBuf);
                 AN2K_PalmQuality TempQual = (AN2K_PalmQuality)MarshalToStruct(innerBuf, typeof(AN2K_PalmQuality));
                 NW_AN2K_PALM_QUAL TempNet = new NW_AN2K_PALM_QUAL(TempQual.PalmID, (byte)byte.Parse(TempQual.quality), ushort.Parse(TempQual.Vendor_ID), ushort.Parse(TempQual.Algorithm_ID));
                 result.Add(TempNet);
-                Marshal.FreeHGlobal(outerBuf);
             }
             return result;
         }
 
         /// <summary>
-        /// Frees each element block and then relies on the caller's pointer array. Use it only for
-        /// lists built by the Create...FromNETList helpers, since it calls FreeHGlobal on the
-        /// element blocks. NumElem must match the number of slots.
+        /// Frees each element block and then the pointer array itself. Use it only for lists built
+        /// by the Create...FromNETList helpers, since it calls FreeHGlobal on both levels. NumElem
+        /// must match the number of slots.
         /// </summary>
         public static void FreeAllocatedMemForList(IntPtr ListToFree,int NumElem)
         {
@@ -342,6 +342,7 @@ namespace An2k_Net_Wrapper_Utilities
                 Marshal.FreeHGlobal(innerBuf);
                 Marshal.FreeHGlobal(outerBuf);
             }
+            Marshal.FreeHGlobal(ListToFree);
         }
     }
 

@@ -341,12 +341,14 @@ namespace RENMEVIO
         {
             try
             {
-                // Any earlier buffer is freed before it is replaced. If the native side still
+                // Any earlier buffer is freed before it is replaced, and the global is cleared so
+                // a failed allocation below leaves nothing to free twice. If the native side still
                 // holds the old pointer, it is left dangling until the
                 // IXMEZA_SetRotationBuffer1000DPI call below hands it the new one.
                 if (IXMEZA_Globals.RotationBuffer1000Dpi != IntPtr.Zero)
                 {   // free preallocated buffer first
                     Marshal.FreeHGlobal(IXMEZA_Globals.RotationBuffer1000Dpi);
+                    IXMEZA_Globals.RotationBuffer1000Dpi = IntPtr.Zero;
                 }
                 // A size above int.MaxValue turns negative when cast, and AllocHGlobal then
                 // throws. The catch below rethrows that as a plain Exception that keeps only the
