@@ -123,6 +123,7 @@ namespace AN2K_NET_WRAPPER
                         // This reads the list address that the native call stored in the slot. A
                         // zero address means the record has no amputation data.
                         pAmp_list_ptr = (IntPtr)An2k_Utils.MarshalToStruct(pAmpPtrPtr, typeof(IntPtr));
+                        Marshal.FreeHGlobal(pAmpPtrPtr);
 
                         AN2K_FingerAmpList amp_list;
                         List<NW_AN2K_FING_AMP> AmpsList;
@@ -135,7 +136,6 @@ namespace AN2K_NET_WRAPPER
                             AmpsList = An2k_Utils.CreateNETListFromAmpList(amp_list);
 
                             An2kdll_NetWrapper.free_ANSI_NIST_amp_list(pAmp_list_ptr);
-                            Marshal.FreeHGlobal(pAmpPtrPtr);
                         }
                         else
                         {
@@ -144,13 +144,13 @@ namespace AN2K_NET_WRAPPER
                             amp_list = new AN2K_FingerAmpList();
                             amp_list.num_fingers = 0;
                             AmpsList = new List<NW_AN2K_FING_AMP>();
-                            Marshal.FreeHGlobal(pAmpPtrPtr);
                             
                         }
 
                         // The same read, convert, then free order is used for the segmentation
                         // list, with its own library free function.
                         pSeg_list_ptr = (IntPtr)An2k_Utils.MarshalToStruct(pSegPtrPtr, typeof(IntPtr));
+                        Marshal.FreeHGlobal(pSegPtrPtr);
                         AN2K_FourFingBound seg_list;
                         List<NW_AN2K_FING_SEGMENT> SegsList;
                         if (!pSeg_list_ptr.Equals(IntPtr.Zero))
@@ -159,7 +159,6 @@ namespace AN2K_NET_WRAPPER
                             SegsList = An2k_Utils.CreateNETListFromSegmList(seg_list);
 
                             An2kdll_NetWrapper.free_FOUR_FING_BOUND(pSeg_list_ptr);
-                            Marshal.FreeHGlobal(pSegPtrPtr);
 
                         }
                         else
@@ -167,11 +166,11 @@ namespace AN2K_NET_WRAPPER
                             seg_list = new AN2K_FourFingBound();
                             seg_list.num_fingers = 0;
                             SegsList = new List<NW_AN2K_FING_SEGMENT>();
-                            Marshal.FreeHGlobal(pSegPtrPtr);
                         }
 
                         // The same order is used for the NFIQ quality list.
                         pQuality_list_ptr = (IntPtr)An2k_Utils.MarshalToStruct(pQualityPtrPtr, typeof(IntPtr));
+                        Marshal.FreeHGlobal(pQualityPtrPtr);
                         AN2K_FourFingerQuality qual_list;
                         List<NW_AN2K_FING_QUALITY> NFIQList;
                         if (!pQuality_list_ptr.Equals(IntPtr.Zero))
@@ -180,20 +179,19 @@ namespace AN2K_NET_WRAPPER
                             NFIQList = An2k_Utils.CreateNETListFromNfiqList(qual_list);
 
                             An2kdll_NetWrapper.free_FOUR_FING_QUALITY(pQuality_list_ptr);
-                            Marshal.FreeHGlobal(pQualityPtrPtr);
                         }
                         else
                         {
                             qual_list = new AN2K_FourFingerQuality();
                             qual_list.num_fingers = 0;
                             NFIQList = new List<NW_AN2K_FING_QUALITY>();
-                            Marshal.FreeHGlobal(pQualityPtrPtr);
                         }
 
 
                         // The segmentation quality list and the alternate quality list share a
                         // struct type and the same free function.
                         pAltQual_list_ptr = (IntPtr)An2k_Utils.MarshalToStruct(pAltQualPtrPtr, typeof(IntPtr));
+                        Marshal.FreeHGlobal(pAltQualPtrPtr);
                         AN2K_AlternateQualityList altqual_list;
                         List<NW_AN2K_ALT_QUAL> SegQualList;
                         if (!pAltQual_list_ptr.Equals(IntPtr.Zero))
@@ -202,7 +200,6 @@ namespace AN2K_NET_WRAPPER
                             SegQualList = An2k_Utils.CreateNETListFromAltQualList(altqual_list);
 
                             An2kdll_NetWrapper.free_ANSI_NIST_alt_qual_list(pAltQual_list_ptr);
-                            Marshal.FreeHGlobal(pAltQualPtrPtr);
 
                         }
                         else
@@ -210,11 +207,11 @@ namespace AN2K_NET_WRAPPER
                             altqual_list = new AN2K_AlternateQualityList();
                             altqual_list.num_fingers = 0;
                             SegQualList = new List<NW_AN2K_ALT_QUAL>();
-                            Marshal.FreeHGlobal(pAltQualPtrPtr);
                         }
 
 
                         pAltQual2_list_ptr = (IntPtr)An2k_Utils.MarshalToStruct(pAltQual2PtrPtr, typeof(IntPtr));
+                        Marshal.FreeHGlobal(pAltQual2PtrPtr);
                         AN2K_AlternateQualityList altqual2_list;
                         List<NW_AN2K_ALT_QUAL> AltQualList;
                         if (!pAltQual2_list_ptr.Equals(IntPtr.Zero))
@@ -223,7 +220,6 @@ namespace AN2K_NET_WRAPPER
                             AltQualList = An2k_Utils.CreateNETListFromAltQualList(altqual2_list);
 
                             An2kdll_NetWrapper.free_ANSI_NIST_alt_qual_list(pAltQual2_list_ptr);
-                            Marshal.FreeHGlobal(pAltQual2PtrPtr);
 
                         }
                         else
@@ -231,7 +227,6 @@ namespace AN2K_NET_WRAPPER
                             altqual2_list = new AN2K_AlternateQualityList();
                             altqual2_list.num_fingers = 0;
                             AltQualList = new List<NW_AN2K_ALT_QUAL>();
-                            Marshal.FreeHGlobal(pAltQual2PtrPtr);
                         }
 
 

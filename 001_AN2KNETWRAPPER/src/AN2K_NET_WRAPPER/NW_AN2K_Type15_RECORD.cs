@@ -86,6 +86,7 @@ namespace AN2K_NET_WRAPPER
                         // The native side leaves its own allocated list in this slot; zero means
                         // it reported no qualities.
                         temp = (IntPtr)An2k_Utils.MarshalToStruct(pin_list_Ptr, typeof(IntPtr));
+                        System.Runtime.InteropServices.Marshal.FreeHGlobal(pin_list_Ptr);
                         AN2K_PalmQualityList list;
                         List<NW_AN2K_PALM_QUAL> tempList;
                         if (temp != IntPtr.Zero)
@@ -94,7 +95,6 @@ namespace AN2K_NET_WRAPPER
                             tempList = An2k_Utils.CreateNETListFromPalmQualList(list);
                             // Free allocated memory
                             An2kdll_NetWrapper.free_ANSI_NIST_palm_qual_list(temp);
-                            System.Runtime.InteropServices.Marshal.FreeHGlobal(pin_list_Ptr);
                         }
                         else
                         {
@@ -103,7 +103,6 @@ namespace AN2K_NET_WRAPPER
                             list = new AN2K_PalmQualityList();
                             list.AlgorhythmsNumber = 0;
                             tempList = new List<NW_AN2K_PALM_QUAL>();
-                            System.Runtime.InteropServices.Marshal.FreeHGlobal(pin_list_Ptr);
                         }
 
                         NW_AN2K_Type15_StoredInfo imgInfo = new NW_AN2K_Type15_StoredInfo();

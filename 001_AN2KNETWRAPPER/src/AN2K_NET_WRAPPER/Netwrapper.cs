@@ -54,6 +54,7 @@ namespace AN2K_NET_WRAPPER
                         // Reads back the address the native side stored; zero means the record
                         // holds no amputated fingers.
                         amp_list = (IntPtr)An2k_Utils.MarshalToStruct(amp_list_ptr_ptr, typeof(IntPtr));
+                        Marshal.FreeHGlobal(amp_list_ptr_ptr); //free your memory as well.
 
                         AN2K_FingerAmpList amp_struct;
                         List<NW_AN2K_FING_AMP> amplist;
@@ -68,8 +69,6 @@ namespace AN2K_NET_WRAPPER
                             // through its own free routine and not Marshal.FreeHGlobal.
                             An2kdll_NetWrapper.free_ANSI_NIST_amp_list(amp_list);   //free the memory allocated to the pointer
 
-                            Marshal.FreeHGlobal(amp_list_ptr_ptr); //free your memory as well.
-
                         }
                         else
                         {
@@ -78,7 +77,6 @@ namespace AN2K_NET_WRAPPER
                             amp_struct = new AN2K_FingerAmpList();
                             amp_struct.num_fingers = 0;
                             amplist = new List<NW_AN2K_FING_AMP>();
-                            Marshal.FreeHGlobal(amp_list_ptr_ptr);
                         }
 
 
