@@ -757,9 +757,8 @@ namespace AN2K_NET_WRAPPER
                     throw new Exception(NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING);
                 }
 
-                An2k_Net_Wrapper_Utilities.AN2K_Struct ansi_nist =
-                    (An2k_Net_Wrapper_Utilities.AN2K_Struct)An2k_Net_Wrapper_Utilities.An2k_Utils
-                    .MarshalToStruct(PtrAnsi, typeof(An2k_Net_Wrapper_Utilities.AN2K_Struct));
+                AN2K_Struct ansi_nist =
+                    (AN2K_Struct)An2k_Utils.MarshalToStruct(PtrAnsi, typeof(AN2K_Struct));
 
                 IntPtr pList = IntPtr.Zero;
                 IntPtr ppList = An2k_Utils.MarshalToPointer(pList);
@@ -818,11 +817,11 @@ namespace AN2K_NET_WRAPPER
                         typeof(IntPtr));
                     AN2K_Record Record = (AN2K_Record)An2k_Utils.MarshalToStruct(
                         recFirstPtr, typeof(AN2K_Record));
-                    AN2K_Record outRecord = new An2k_Net_Wrapper_Utilities.AN2K_Record();
+                    AN2K_Record outRecord = new AN2K_Record();
                     // Each record is duplicated with rec_copy before the tree is freed below, so
                     // each returned NW_AN2K_RECORD holds its own copy rather than a pointer into
                     // freed memory.
-                    An2k_Net_Wrapper_Utilities.An2kdll_NetWrapper.rec_copy(ref outRecord, ref Record);
+                    An2kdll_NetWrapper.rec_copy(ref outRecord, ref Record);
 
                     // The record struct itself is moved to unmanaged memory, and the returned
                     // object holds that pointer.
@@ -839,7 +838,7 @@ namespace AN2K_NET_WRAPPER
 
                 return RecordList;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_search_ANSI_NIST_record: " + ex.Message;
                 throw new Exception(NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING);
@@ -857,7 +856,7 @@ namespace AN2K_NET_WRAPPER
             try
             {
                 IntPtr PtrAnsi = IntPtr.Zero;
-                IntPtr PtrPtr = Marshal.AllocHGlobal(System.IntPtr.Size);
+                IntPtr PtrPtr = Marshal.AllocHGlobal(IntPtr.Size);
                 if (PtrPtr == IntPtr.Zero)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_GetRecordsList: cannot allocate ppAnsiNist";
@@ -908,10 +907,10 @@ namespace AN2K_NET_WRAPPER
                         typeof(IntPtr));
                     AN2K_Record Record = (AN2K_Record)An2k_Utils.MarshalToStruct(
                         recFirstPtr, typeof(AN2K_Record));
-                    AN2K_Record outRecord = new An2k_Net_Wrapper_Utilities.AN2K_Record();
+                    AN2K_Record outRecord = new AN2K_Record();
                     // Each record is copied with rec_copy so the returned objects do not depend on
                     // the tree freed at line 821.
-                    An2k_Net_Wrapper_Utilities.An2kdll_NetWrapper.rec_copy(ref outRecord, ref Record);
+                    An2kdll_NetWrapper.rec_copy(ref outRecord, ref Record);
 
                     NW_AN2K_RECORD AnsiRecord = new NW_AN2K_RECORD(An2k_Utils.MarshalToPointer(outRecord));
                     RecordVect.Add(AnsiRecord);
@@ -923,7 +922,7 @@ namespace AN2K_NET_WRAPPER
 
                 return RecordVect;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_GetRecordsList: " + ex.Message;
                 throw new Exception(NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING);
@@ -957,7 +956,7 @@ namespace AN2K_NET_WRAPPER
                 }
 
                 IntPtr pAnsiNist = IntPtr.Zero;
-                IntPtr ppAnsiNist = Marshal.AllocHGlobal(System.IntPtr.Size);
+                IntPtr ppAnsiNist = Marshal.AllocHGlobal(IntPtr.Size);
                 if (ppAnsiNist == IntPtr.Zero)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_insert_ANSI_NIST_record_ETFS: cannot allocate ppAnsiNist";
@@ -1025,7 +1024,7 @@ namespace AN2K_NET_WRAPPER
 
                 /* Marshal structure pointer to IntPtr * */
                 IntPtr BufPtr = new IntPtr();
-                IntPtr pFileBuffer = Marshal.AllocHGlobal(System.IntPtr.Size);
+                IntPtr pFileBuffer = Marshal.AllocHGlobal(IntPtr.Size);
                 if (pFileBuffer == IntPtr.Zero)
                 {
                     Counter = 13;
@@ -1070,7 +1069,7 @@ namespace AN2K_NET_WRAPPER
                 An2kdll_NetWrapper.free_ANSI_NIST_buffer(BufPtr);
                 return NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_insert_ANSI_NIST_record_ETFS: Count = " + Counter + ", " + ex.Message;
                 throw new Exception(NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING);
@@ -1144,9 +1143,8 @@ namespace AN2K_NET_WRAPPER
 
                 // ansi_nist is read after the delete, so write_ANSI_NIST_2_buffer below
                 // serializes the tree without the deleted record.
-                An2k_Net_Wrapper_Utilities.AN2K_Struct ansi_nist =
-                    (An2k_Net_Wrapper_Utilities.AN2K_Struct)An2k_Net_Wrapper_Utilities.An2k_Utils
-                    .MarshalToStruct(pAnsiNist, typeof(An2k_Net_Wrapper_Utilities.AN2K_Struct));
+                AN2K_Struct ansi_nist =
+                    (AN2K_Struct)An2k_Utils.MarshalToStruct(pAnsiNist, typeof(AN2K_Struct));
 
                 IntPtr pFileBuffer = IntPtr.Zero;
                 IntPtr ppFileBuffer = An2k_Utils.MarshalToPointer(pFileBuffer);

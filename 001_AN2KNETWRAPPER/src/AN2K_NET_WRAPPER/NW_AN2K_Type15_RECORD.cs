@@ -64,10 +64,10 @@ namespace AN2K_NET_WRAPPER
                         // Buffer sizes must match the lengths later passed to GetStringFromIntPtr,
                         // which are 10, 44, 136 and 10, or the string reads go past the written
                         // data.
-                        IntPtr out_img_compression_ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(10);
-                        IntPtr out_source_ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(44);
-                        IntPtr out_comment_ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(136);
-                        IntPtr out_PalmPos_ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(10);
+                        IntPtr out_img_compression_ptr = Marshal.AllocHGlobal(10);
+                        IntPtr out_source_ptr = Marshal.AllocHGlobal(44);
+                        IntPtr out_comment_ptr = Marshal.AllocHGlobal(136);
+                        IntPtr out_PalmPos_ptr = Marshal.AllocHGlobal(10);
 
                         IntPtr temp = IntPtr.Zero;
                         IntPtr pin_list_Ptr = An2k_Utils.MarshalToPointer(temp);
@@ -77,16 +77,16 @@ namespace AN2K_NET_WRAPPER
                             // The message names the Type14 call although this getter calls
                             // Get_EFTStype15_Info.
                             NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Get_EFTStype14_Info returned: " + res;
-                            System.Runtime.InteropServices.Marshal.FreeHGlobal(pin_out_image_ptr); System.Runtime.InteropServices.Marshal.FreeHGlobal(out_img_compression_ptr);
-                            System.Runtime.InteropServices.Marshal.FreeHGlobal(out_source_ptr); System.Runtime.InteropServices.Marshal.FreeHGlobal(out_comment_ptr);
-                            System.Runtime.InteropServices.Marshal.FreeHGlobal(out_PalmPos_ptr); System.Runtime.InteropServices.Marshal.FreeHGlobal(pin_list_Ptr);
+                            Marshal.FreeHGlobal(pin_out_image_ptr); Marshal.FreeHGlobal(out_img_compression_ptr);
+                            Marshal.FreeHGlobal(out_source_ptr); Marshal.FreeHGlobal(out_comment_ptr);
+                            Marshal.FreeHGlobal(out_PalmPos_ptr); Marshal.FreeHGlobal(pin_list_Ptr);
                             return null;
                         }
 
                         // The native side leaves its own allocated list in this slot; zero means
                         // it reported no qualities.
                         temp = (IntPtr)An2k_Utils.MarshalToStruct(pin_list_Ptr, typeof(IntPtr));
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(pin_list_Ptr);
+                        Marshal.FreeHGlobal(pin_list_Ptr);
                         AN2K_PalmQualityList list;
                         List<NW_AN2K_PALM_QUAL> tempList;
                         if (temp != IntPtr.Zero)
@@ -120,7 +120,7 @@ namespace AN2K_NET_WRAPPER
                             if (out_image_ptr != IntPtr.Zero)
                             {
                                 imgInfo.ImagePtr = new byte[out_image_size];
-                                System.Runtime.InteropServices.Marshal.Copy(out_image_ptr, imgInfo.ImagePtr, 0, out_image_size);
+                                Marshal.Copy(out_image_ptr, imgInfo.ImagePtr, 0, out_image_size);
                             }
                             else
                             {
@@ -142,11 +142,11 @@ namespace AN2K_NET_WRAPPER
                         {
                             An2kdll_NetWrapper.free_ANSI_NIST_buffer(out_image_ptr);
                         }
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(pin_out_image_ptr);
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(out_img_compression_ptr);
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(out_source_ptr);
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(out_comment_ptr);
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(out_PalmPos_ptr);
+                        Marshal.FreeHGlobal(pin_out_image_ptr);
+                        Marshal.FreeHGlobal(out_img_compression_ptr);
+                        Marshal.FreeHGlobal(out_source_ptr);
+                        Marshal.FreeHGlobal(out_comment_ptr);
+                        Marshal.FreeHGlobal(out_PalmPos_ptr);
                         return imgInfo;
                     }
                     else
@@ -191,7 +191,7 @@ namespace AN2K_NET_WRAPPER
                 if (ImageCompression == null || PalmPosition == null)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Bad Image Compression or Palm Position";
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
+                    Marshal.FreeHGlobal(pnt);
                     return NW_AN2K_ERRORS.NW_AN2K_DLL_BAD_PARAMETER;
                 }
                 Int32 res;
@@ -204,17 +204,17 @@ namespace AN2K_NET_WRAPPER
                     if (ImagePtr.Length < ImageSize)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Number Of pixels less than ImageSize";
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
+                        Marshal.FreeHGlobal(pnt);
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_BAD_PARAMETER;
                     }
-                    temp = System.Runtime.InteropServices.Marshal.AllocHGlobal(ImageSize);
+                    temp = Marshal.AllocHGlobal(ImageSize);
                     if (temp == IntPtr.Zero)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Cannot allocate memory";
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
+                        Marshal.FreeHGlobal(pnt);
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                     }
-                    System.Runtime.InteropServices.Marshal.Copy(ImagePtr, 0, temp, ImageSize);
+                    Marshal.Copy(ImagePtr, 0, temp, ImageSize);
                 }
                 else
                 {
@@ -232,9 +232,9 @@ namespace AN2K_NET_WRAPPER
                     if (pal.AlgorhythmsNumber == 0)
                     {
                         if (!temp.Equals(IntPtr.Zero))
-                            System.Runtime.InteropServices.Marshal.FreeHGlobal(temp);
+                            Marshal.FreeHGlobal(temp);
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Cannot create PALM quality list";
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
+                        Marshal.FreeHGlobal(pnt);
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                     }
                     pin_palmqual_ptr = An2k_Utils.MarshalToPointer(pal);
@@ -249,21 +249,21 @@ namespace AN2K_NET_WRAPPER
                 // The unmanaged image copy and the quality list are released whatever the native
                 // result was.
                 if (!temp.Equals(IntPtr.Zero))
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(temp);
+                    Marshal.FreeHGlobal(temp);
                 if (pal.AlgorhythmsNumber > 0)
                 {
                     An2k_Utils.FreeAllocatedMemForList(pal.Algorhythms, pal.AlgorhythmsNumber);
                 }
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(pin_palmqual_ptr);
+                Marshal.FreeHGlobal(pin_palmqual_ptr);
                 if (res != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Error in low level image2ETFStype_15 function";
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
+                    Marshal.FreeHGlobal(pnt);
                     return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                 }
                 // The native call wrote the new record pointer into the slot pnt.
                 RecPtr = (IntPtr)An2k_Utils.MarshalToStruct(pnt, typeof(IntPtr));
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
+                Marshal.FreeHGlobal(pnt);
                 if (RecPtr == IntPtr.Zero)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Error in low level MarshalToStruct function";
@@ -302,13 +302,13 @@ namespace AN2K_NET_WRAPPER
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Number Of pixels less than ImageSize";
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_BAD_PARAMETER;
                     }
-                    temp = System.Runtime.InteropServices.Marshal.AllocHGlobal(ImageSize);
+                    temp = Marshal.AllocHGlobal(ImageSize);
                     if (temp == IntPtr.Zero)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Cannot allocate memory";
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                     }
-                    System.Runtime.InteropServices.Marshal.Copy(ImagePtr, 0, temp, ImageSize);
+                    Marshal.Copy(ImagePtr, 0, temp, ImageSize);
                 }
                 else
                 {
@@ -324,7 +324,7 @@ namespace AN2K_NET_WRAPPER
                     if (pal.AlgorhythmsNumber == 0)
                     {
                         if (!temp.Equals(IntPtr.Zero))
-                            System.Runtime.InteropServices.Marshal.FreeHGlobal(temp);
+                            Marshal.FreeHGlobal(temp);
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Cannot create PALM quality list";
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                     }
@@ -343,12 +343,12 @@ namespace AN2K_NET_WRAPPER
 
                 res = An2kdll_NetWrapper.UpdateETFStype_15(ref DataRecord, temp, ImageSize, w, h, Resolution_ppmm, pin_palmqual_ptr);
                 if (!temp.Equals(IntPtr.Zero))
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(temp);
+                    Marshal.FreeHGlobal(temp);
                 if (pal.AlgorhythmsNumber > 0)
                 {
                     An2k_Utils.FreeAllocatedMemForList(pal.Algorhythms, pal.AlgorhythmsNumber);
                 }
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(pin_palmqual_ptr);
+                Marshal.FreeHGlobal(pin_palmqual_ptr);
                 if (res != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Error in low level UpdateETFStype_15 function";

@@ -18,10 +18,10 @@ namespace AN2K_NET_WRAPPER
                 NW_AN2K_Type2_StoredInfo rc;
                 try
                 {
-                    if (RecPtr != System.IntPtr.Zero)
+                    if (RecPtr != IntPtr.Zero)
                     {                       
                         AN2K_Record temp;
-                        temp = (AN2K_Record)An2k_Net_Wrapper_Utilities.An2k_Utils.MarshalToStruct(RecPtr, typeof(AN2K_Record));
+                        temp = (AN2K_Record)An2k_Utils.MarshalToStruct(RecPtr, typeof(AN2K_Record));
 
                         //allocate memory for strings
                         IntPtr Mak = Marshal.AllocHGlobal(25);

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using An2k_Net_Wrapper_Utilities;
 using System.Collections.Generic;
 
@@ -46,7 +47,7 @@ namespace AN2K_NET_WRAPPER
                         IntPtr out_image_ptr = IntPtr.Zero;
                         IntPtr pin_out_image_ptr = An2k_Utils.MarshalToPointer(out_image_ptr);
 
-                        IntPtr comp_algo_ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(10);
+                        IntPtr comp_algo_ptr = Marshal.AllocHGlobal(10);
                         // The native call fills exactly six finger position integers, so this
                         // array size must match it.
                         Int32[] out_finger_position = new Int32[6];
@@ -55,7 +56,7 @@ namespace AN2K_NET_WRAPPER
                         if (res != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                         {
                             NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Get_EFTStype4_Info returned: " + res;
-                            System.Runtime.InteropServices.Marshal.FreeHGlobal(pin_out_image_ptr); System.Runtime.InteropServices.Marshal.FreeHGlobal(comp_algo_ptr);
+                            Marshal.FreeHGlobal(pin_out_image_ptr); Marshal.FreeHGlobal(comp_algo_ptr);
                             return null;
                         }
                         NW_AN2K_Type4_StoredInfo imgInfo = new NW_AN2K_Type4_StoredInfo();
@@ -80,7 +81,7 @@ namespace AN2K_NET_WRAPPER
                             if (out_image_ptr != IntPtr.Zero)
                             {
                                 imgInfo.ImagePtr = new byte[out_image_size];
-                                System.Runtime.InteropServices.Marshal.Copy(out_image_ptr, imgInfo.ImagePtr, 0, out_image_size);
+                                Marshal.Copy(out_image_ptr, imgInfo.ImagePtr, 0, out_image_size);
                             }
                             else
                             {
@@ -97,8 +98,8 @@ namespace AN2K_NET_WRAPPER
 
                         // The native image is freed only after its bytes are copied into ImagePtr.
                         if (!out_image_ptr.Equals(IntPtr.Zero)) An2kdll_NetWrapper.free_ANSI_NIST_buffer(out_image_ptr);
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(pin_out_image_ptr);
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(comp_algo_ptr);
+                        Marshal.FreeHGlobal(pin_out_image_ptr);
+                        Marshal.FreeHGlobal(comp_algo_ptr);
                         return imgInfo;
                     }
                     else
@@ -138,7 +139,7 @@ namespace AN2K_NET_WRAPPER
                 if (ImageCompression == null)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Bad Image Compression";
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
+                    Marshal.FreeHGlobal(pnt);
                     return NW_AN2K_ERRORS.NW_AN2K_DLL_BAD_PARAMETER;
                 }
                 Int32 res;
@@ -148,17 +149,17 @@ namespace AN2K_NET_WRAPPER
                     if (ImagePtr.Length < ImageSize)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Number Of pixels less than ImageSize";
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
+                        Marshal.FreeHGlobal(pnt);
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_BAD_PARAMETER;
                     }
-                    temp = System.Runtime.InteropServices.Marshal.AllocHGlobal(ImageSize);
+                    temp = Marshal.AllocHGlobal(ImageSize);
                     if (temp == IntPtr.Zero)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Cannot allocate memory";
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
+                        Marshal.FreeHGlobal(pnt);
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                     }
-                    System.Runtime.InteropServices.Marshal.Copy(ImagePtr, 0, temp, ImageSize);
+                    Marshal.Copy(ImagePtr, 0, temp, ImageSize);
                 }
                 else
                 {
@@ -170,16 +171,16 @@ namespace AN2K_NET_WRAPPER
                 // call whatever the result.
                 res = An2kdll_NetWrapper.image2ETFStype_4(pnt, temp, ImageSize, ImageImpression, FingerPosition, ImageResolution, w, h, ImageCompression);
                 if (!temp.Equals(IntPtr.Zero))
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(temp);
+                    Marshal.FreeHGlobal(temp);
 
                 if (res != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Error in low level image2ETFStype_4 function";
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
+                    Marshal.FreeHGlobal(pnt);
                     return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                 }
                 RecPtr = (IntPtr)An2k_Utils.MarshalToStruct(pnt, typeof(IntPtr));
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
+                Marshal.FreeHGlobal(pnt);
                 if (RecPtr == IntPtr.Zero)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Error in low level MarshalToStruct function";
@@ -210,7 +211,7 @@ namespace AN2K_NET_WRAPPER
                 IntPtr temp;
                 IntPtr pnt = An2k_Utils.MarshalToPointer(temp = default(IntPtr));
                 // The update takes the record itself, so this slot is not used.
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
+                Marshal.FreeHGlobal(pnt);
                 Int32 res;
                 if ((ImagePtr != null) && ((ImageSize > 0)))
                 {
@@ -219,13 +220,13 @@ namespace AN2K_NET_WRAPPER
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Number Of pixels less than ImageSize";
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_BAD_PARAMETER;
                     }
-                    temp = System.Runtime.InteropServices.Marshal.AllocHGlobal(ImageSize);
+                    temp = Marshal.AllocHGlobal(ImageSize);
                     if (temp == IntPtr.Zero)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Cannot allocate memory";
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                     }
-                    System.Runtime.InteropServices.Marshal.Copy(ImagePtr, 0, temp, ImageSize);
+                    Marshal.Copy(ImagePtr, 0, temp, ImageSize);
                 }
                 else
                 {
@@ -239,7 +240,7 @@ namespace AN2K_NET_WRAPPER
                 res = An2kdll_NetWrapper.UpdateETFStype_4(ref DataRecord, temp, ImageSize, ImageResolution, w, h);
 
                 if (!temp.Equals(IntPtr.Zero))
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(temp);
+                    Marshal.FreeHGlobal(temp);
 
                 if (res != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
