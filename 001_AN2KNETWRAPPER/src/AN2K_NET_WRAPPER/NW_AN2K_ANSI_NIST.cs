@@ -171,8 +171,7 @@ namespace AN2K_NET_WRAPPER
                     if (ansi_nist.num_records < 1)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_AN2K_ANSI_NIST_StoredInfo, Low Level: Record1 missing or not in the correct position";
-                        IntPtr FreePtr = Marshal.ReadIntPtr(Ptr2);
-                        An2kdll_NetWrapper.free_ANSI_NIST(FreePtr);
+                        An2kdll_NetWrapper.free_ANSI_NIST(Marshal.ReadIntPtr(Ptr2));
                         return null;
                     }
                     ERROR_COUNTER = 12;
@@ -190,11 +189,10 @@ namespace AN2K_NET_WRAPPER
                     ERROR_COUNTER = 13;
                     // Record 0 must be the Type-1 header. Any other type is rejected rather than
                     // read as one.
-                    if ((UInt32)RecordT1.type != NW_AN2K_AN2007_RECORDS.NW_TYPE_1_ID)
+                    if (RecordT1.type != NW_AN2K_AN2007_RECORDS.NW_TYPE_1_ID)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_AN2K_ANSI_NIST_StoredInfo, Low Level: Record1 type not correct";
-                        IntPtr FreePtr = Marshal.ReadIntPtr(Ptr2);
-                        An2kdll_NetWrapper.free_ANSI_NIST(FreePtr);
+                        An2kdll_NetWrapper.free_ANSI_NIST(Marshal.ReadIntPtr(Ptr2));
                         return null;
                     }
                     ERROR_COUNTER = 14;
@@ -227,8 +225,7 @@ namespace AN2K_NET_WRAPPER
                     if (TransactionTypePtr == IntPtr.Zero)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_AN2K_ANSI_NIST_StoredInfo, Cannot allocate memory";
-                        IntPtr FreePtr = Marshal.ReadIntPtr(Ptr2);
-                        An2kdll_NetWrapper.free_ANSI_NIST(FreePtr);
+                        An2kdll_NetWrapper.free_ANSI_NIST(Marshal.ReadIntPtr(Ptr2));
                         return null;
                     }
                     ERROR_COUNTER = 16;
@@ -237,8 +234,7 @@ namespace AN2K_NET_WRAPPER
                     if (DestinationAgencyPtr == IntPtr.Zero)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_AN2K_ANSI_NIST_StoredInfo, Cannot allocate memory";
-                        IntPtr FreePtr = Marshal.ReadIntPtr(Ptr2);
-                        An2kdll_NetWrapper.free_ANSI_NIST(FreePtr);
+                        An2kdll_NetWrapper.free_ANSI_NIST(Marshal.ReadIntPtr(Ptr2));
                         return null;
                     }
                     ERROR_COUNTER = 17;
@@ -246,8 +242,7 @@ namespace AN2K_NET_WRAPPER
                     if (OriginatingAgencyPtr == IntPtr.Zero)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_AN2K_ANSI_NIST_StoredInfo, Cannot allocate memory";
-                        IntPtr FreePtr = Marshal.ReadIntPtr(Ptr2);
-                        An2kdll_NetWrapper.free_ANSI_NIST(FreePtr);
+                        An2kdll_NetWrapper.free_ANSI_NIST(Marshal.ReadIntPtr(Ptr2));
                         return null;
                     }
                     ERROR_COUNTER = 18;
@@ -255,8 +250,7 @@ namespace AN2K_NET_WRAPPER
                     if (TransactionControlPtr == IntPtr.Zero)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_AN2K_ANSI_NIST_StoredInfo, Cannot allocate memory";
-                        IntPtr FreePtr = Marshal.ReadIntPtr(Ptr2);
-                        An2kdll_NetWrapper.free_ANSI_NIST(FreePtr);
+                        An2kdll_NetWrapper.free_ANSI_NIST(Marshal.ReadIntPtr(Ptr2));
                         return null;
                     }
                     ERROR_COUNTER = 19;
@@ -264,8 +258,7 @@ namespace AN2K_NET_WRAPPER
                     if (TransactionControlRefPtr == IntPtr.Zero)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_AN2K_ANSI_NIST_StoredInfo, Cannot allocate memory";
-                        IntPtr FreePtr = Marshal.ReadIntPtr(Ptr2);
-                        An2kdll_NetWrapper.free_ANSI_NIST(FreePtr);
+                        An2kdll_NetWrapper.free_ANSI_NIST(Marshal.ReadIntPtr(Ptr2));
                         return null;
                     }
                     ERROR_COUNTER = 20;
@@ -273,8 +266,7 @@ namespace AN2K_NET_WRAPPER
                     if (DomainPtr == IntPtr.Zero)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_AN2K_ANSI_NIST_StoredInfo, Cannot allocate memory";
-                        IntPtr FreePtr = Marshal.ReadIntPtr(Ptr2);
-                        An2kdll_NetWrapper.free_ANSI_NIST(FreePtr);
+                        An2kdll_NetWrapper.free_ANSI_NIST(Marshal.ReadIntPtr(Ptr2));
                         return null;
                     }
 
@@ -290,8 +282,7 @@ namespace AN2K_NET_WRAPPER
                     ERROR_COUNTER = 22;
                     // The tree is freed before the result is checked, so it is released on both
                     // the success and the failure path.
-                    IntPtr FreePtr2 = Marshal.ReadIntPtr(Ptr2);
-                    An2kdll_NetWrapper.free_ANSI_NIST(FreePtr2);
+                    An2kdll_NetWrapper.free_ANSI_NIST(Marshal.ReadIntPtr(Ptr2));
                     ERROR_COUNTER = 8;
                     Marshal.FreeHGlobal(Ptr2);
                     ERROR_COUNTER = 9;
@@ -460,8 +451,7 @@ namespace AN2K_NET_WRAPPER
                 if (ansi_nist.num_records < 1)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_AN2K_ANSI_NIST_StoredInfo, Low Level: Record1 missing or not in the correct position";
-                    IntPtr FreePtr1 = Marshal.ReadIntPtr(Ptr2);
-                    An2kdll_NetWrapper.free_ANSI_NIST(FreePtr1);
+                    An2kdll_NetWrapper.free_ANSI_NIST(Marshal.ReadIntPtr(Ptr2));
                     return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                 }
                 byte[] recBuffer = new byte[IntPtr.Size];
@@ -473,11 +463,10 @@ namespace AN2K_NET_WRAPPER
                 AN2K_Record Record = (AN2K_Record)An2k_Utils.MarshalToStruct(
                     recFirstPtr, typeof(AN2K_Record));
                 Marshal.FreeHGlobal(RecPtr);
-                if ((UInt32)Record.type != NW_AN2K_AN2007_RECORDS.NW_TYPE_1_ID)
+                if (Record.type != NW_AN2K_AN2007_RECORDS.NW_TYPE_1_ID)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_AN2K_ANSI_NIST_StoredInfo, Low Level: Record1 type not correct";
-                    IntPtr FreePtr1 = Marshal.ReadIntPtr(Ptr2);
-                    An2kdll_NetWrapper.free_ANSI_NIST(FreePtr1);
+                    An2kdll_NetWrapper.free_ANSI_NIST(Marshal.ReadIntPtr(Ptr2));
                     return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                 }
 
@@ -486,8 +475,7 @@ namespace AN2K_NET_WRAPPER
                 if (RetVal != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_UpdateETFStype_1, Low Level: Unable to update Type-1 record";
-                    IntPtr FreePtr1 = Marshal.ReadIntPtr(Ptr2);
-                    An2kdll_NetWrapper.free_ANSI_NIST(FreePtr1);
+                    An2kdll_NetWrapper.free_ANSI_NIST(Marshal.ReadIntPtr(Ptr2));
                     return RetVal;
                 }
                 IntPtr AnsiBufPtr = An2k_Utils.MarshalToPointer(BufPtr);
@@ -496,8 +484,7 @@ namespace AN2K_NET_WRAPPER
                 // AnsiBufPtr slot and its size into BufferSize.
                 RetVal = An2kdll_NetWrapper.write_ANSI_NIST_2_buffer(AnsiBufPtr, out BufferSize, ref ansi_nist);
                 // The tree is freed whether or not serialization succeeded.
-                IntPtr FreePtr2 = Marshal.ReadIntPtr(Ptr2);
-                An2kdll_NetWrapper.free_ANSI_NIST(FreePtr2);
+                An2kdll_NetWrapper.free_ANSI_NIST(Marshal.ReadIntPtr(Ptr2));
                 Marshal.FreeHGlobal(Ptr2);
 
                 /* Process return result */
@@ -585,8 +572,7 @@ namespace AN2K_NET_WRAPPER
                     // The count is taken before the tree is freed, because ansi_nist's pointers
                     // become invalid after free_ANSI_NIST.
                     int NumberOfRecords = ansi_nist.num_records;
-                    IntPtr Ptr3 = Marshal.ReadIntPtr(Ptr1);
-                    An2kdll_NetWrapper.free_ANSI_NIST(Ptr3);                    
+                    An2kdll_NetWrapper.free_ANSI_NIST(Marshal.ReadIntPtr(Ptr1));
                     Marshal.FreeHGlobal(Ptr1);
 
                     return NumberOfRecords;
@@ -772,8 +758,7 @@ namespace AN2K_NET_WRAPPER
                 RetVal = An2kdll_NetWrapper.search_ANSI_NIST_record(ppList, RecordType, ref ansi_nist);
                 if (RetVal != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
-                    IntPtr Ptr3 = PtrAnsi;
-                    An2kdll_NetWrapper.free_ANSI_NIST(Ptr3);
+                    An2kdll_NetWrapper.free_ANSI_NIST(PtrAnsi);
                     Marshal.FreeHGlobal(ppList);
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_search_ANSI_NIST_record, Low level: search_ANSI_NIST_record() returned " + RetVal;
                     throw new Exception(NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING);
@@ -782,8 +767,7 @@ namespace AN2K_NET_WRAPPER
                 pList = (IntPtr)An2k_Utils.MarshalToStruct(ppList, typeof(IntPtr));
                 if (pList == IntPtr.Zero)
                 {
-                    IntPtr Ptr3 = PtrAnsi;
-                    An2kdll_NetWrapper.free_ANSI_NIST(Ptr3);
+                    An2kdll_NetWrapper.free_ANSI_NIST(PtrAnsi);
                     Marshal.FreeHGlobal(ppList);
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_search_ANSI_NIST_record: pList null ptr";
                     throw new Exception(NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING);
@@ -794,8 +778,7 @@ namespace AN2K_NET_WRAPPER
                 // No match is reported as an exception, not as an empty list.
                 if (list.records == IntPtr.Zero || list.num_records == 0)
                 {
-                    IntPtr Ptr3 = PtrAnsi;
-                    An2kdll_NetWrapper.free_ANSI_NIST(Ptr3);
+                    An2kdll_NetWrapper.free_ANSI_NIST(PtrAnsi);
                     An2kdll_NetWrapper.free_ANSI_NIST_record_list(pList);
                     Marshal.FreeHGlobal(ppList);
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_search_ANSI_NIST_record: pList null ptr";
@@ -829,8 +812,7 @@ namespace AN2K_NET_WRAPPER
                     RecordList.Add(AnsiRecord);
                     Marshal.FreeHGlobal(RecPtr);
                 }
-                IntPtr Ptr4 = PtrAnsi;
-                An2kdll_NetWrapper.free_ANSI_NIST(Ptr4);
+                An2kdll_NetWrapper.free_ANSI_NIST(PtrAnsi);
                 // The list and the tree are released separately, since the list is its own native
                 // allocation.
                 An2kdll_NetWrapper.free_ANSI_NIST_record_list(pList);
@@ -1135,8 +1117,7 @@ namespace AN2K_NET_WRAPPER
 
                 if (RetVal != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
-                    IntPtr Ptr3 = pAnsiNist;
-                    An2kdll_NetWrapper.free_ANSI_NIST(Ptr3);
+                    An2kdll_NetWrapper.free_ANSI_NIST(pAnsiNist);
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "NW_delete_ANSI_NIST_record, Low level: delete_ANSI_NIST_record() returned " + RetVal;
                     throw new Exception(NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING);
                 }

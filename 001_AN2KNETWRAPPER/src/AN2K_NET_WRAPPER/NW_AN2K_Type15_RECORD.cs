@@ -185,7 +185,7 @@ namespace AN2K_NET_WRAPPER
             try
             {
                 IntPtr temp;
-                IntPtr pnt = An2k_Utils.MarshalToPointer(temp = default(IntPtr));
+                IntPtr pnt = An2k_Utils.MarshalToPointer(IntPtr.Zero);
                 // Both strings are passed straight to native code, so null is rejected before
                 // anything is allocated.
                 if (ImageCompression == null || PalmPosition == null)

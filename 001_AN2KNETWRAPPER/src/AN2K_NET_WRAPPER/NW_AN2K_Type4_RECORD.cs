@@ -66,8 +66,7 @@ namespace AN2K_NET_WRAPPER
                             // always six.
                             for (int i = 0; i < out_finger_position.Length; i++)
                             {
-                                string tt = out_finger_position[i] + "";
-                                imgInfo.finger_position_list.Add(tt);
+                                imgInfo.finger_position_list.Add(out_finger_position[i].ToString());
                             }
                         }
 
@@ -135,7 +134,7 @@ namespace AN2K_NET_WRAPPER
             {
                 Int32 FingerPosition = Int32.Parse(finger_position);
                 IntPtr temp;
-                IntPtr pnt = An2k_Utils.MarshalToPointer(temp = default(IntPtr));
+                IntPtr pnt = An2k_Utils.MarshalToPointer(IntPtr.Zero);
                 if (ImageCompression == null)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Bad Image Compression";
@@ -209,9 +208,6 @@ namespace AN2K_NET_WRAPPER
             try
             {
                 IntPtr temp;
-                IntPtr pnt = An2k_Utils.MarshalToPointer(temp = default(IntPtr));
-                // The update takes the record itself, so this slot is not used.
-                Marshal.FreeHGlobal(pnt);
                 Int32 res;
                 if ((ImagePtr != null) && ((ImageSize > 0)))
                 {

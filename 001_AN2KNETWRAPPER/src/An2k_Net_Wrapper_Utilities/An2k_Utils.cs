@@ -74,7 +74,7 @@ namespace An2k_Net_Wrapper_Utilities
             {
                 if(st[i] != 0)
                 {
-                    result += (char)((int) st[i]);
+                    result += (char)st[i];
                 }
                 else
                     break;
@@ -179,8 +179,8 @@ namespace An2k_Net_Wrapper_Utilities
                 IntPtr innerBuf = (IntPtr)MarshalToStruct(outerBuf, typeof(IntPtr));
                 Marshal.FreeHGlobal(outerBuf);
                 AN2K_FingerSegment TempSegm = (AN2K_FingerSegment)MarshalToStruct(innerBuf, typeof(AN2K_FingerSegment));
-                NW_AN2K_FING_SEGMENT TempNet = new NW_AN2K_FING_SEGMENT(TempSegm.fing_id,(short) short.Parse(TempSegm.left_bound),
-                                                    (short) short.Parse(TempSegm.right_bound),(short)short.Parse(TempSegm.top_bound),(short)short.Parse(TempSegm.bottom_bound));
+                NW_AN2K_FING_SEGMENT TempNet = new NW_AN2K_FING_SEGMENT(TempSegm.fing_id, short.Parse(TempSegm.left_bound),
+                                                    short.Parse(TempSegm.right_bound), short.Parse(TempSegm.top_bound), short.Parse(TempSegm.bottom_bound));
                 result.Add(TempNet);
             }
             return result;
@@ -222,7 +222,7 @@ namespace An2k_Net_Wrapper_Utilities
                 IntPtr innerBuf = (IntPtr)MarshalToStruct(outerBuf, typeof(IntPtr));
                 Marshal.FreeHGlobal(outerBuf);
                 AN2K_FingerQuality TempQual = (AN2K_FingerQuality)MarshalToStruct(innerBuf, typeof(AN2K_FingerQuality));
-                NW_AN2K_FING_QUALITY TempNet = new NW_AN2K_FING_QUALITY(TempQual.fing_id, (byte)byte.Parse(TempQual.quality));
+                NW_AN2K_FING_QUALITY TempNet = new NW_AN2K_FING_QUALITY(TempQual.fing_id, byte.Parse(TempQual.quality));
                 result.Add(TempNet);
             }
             return result;
@@ -270,7 +270,7 @@ namespace An2k_Net_Wrapper_Utilities
                 IntPtr innerBuf = (IntPtr)MarshalToStruct(outerBuf, typeof(IntPtr));
                 Marshal.FreeHGlobal(outerBuf);
                 AN2K_AlternateQuality TempQual = (AN2K_AlternateQuality)MarshalToStruct(innerBuf, typeof(AN2K_AlternateQuality));
-                NW_AN2K_ALT_QUAL TempNet = new NW_AN2K_ALT_QUAL(TempQual.fing_id, (byte)byte.Parse(TempQual.quality), ushort.Parse(TempQual.Vendor_ID), ushort.Parse(TempQual.Algorithm_ID));
+                NW_AN2K_ALT_QUAL TempNet = new NW_AN2K_ALT_QUAL(TempQual.fing_id, byte.Parse(TempQual.quality), ushort.Parse(TempQual.Vendor_ID), ushort.Parse(TempQual.Algorithm_ID));
                 result.Add(TempNet);
             }
             return result;
@@ -317,7 +317,7 @@ namespace An2k_Net_Wrapper_Utilities
                 IntPtr innerBuf = (IntPtr)MarshalToStruct(outerBuf, typeof(IntPtr));
                 Marshal.FreeHGlobal(outerBuf);
                 AN2K_PalmQuality TempQual = (AN2K_PalmQuality)MarshalToStruct(innerBuf, typeof(AN2K_PalmQuality));
-                NW_AN2K_PALM_QUAL TempNet = new NW_AN2K_PALM_QUAL(TempQual.PalmID, (byte)byte.Parse(TempQual.quality), ushort.Parse(TempQual.Vendor_ID), ushort.Parse(TempQual.Algorithm_ID));
+                NW_AN2K_PALM_QUAL TempNet = new NW_AN2K_PALM_QUAL(TempQual.PalmID, byte.Parse(TempQual.quality), ushort.Parse(TempQual.Vendor_ID), ushort.Parse(TempQual.Algorithm_ID));
                 result.Add(TempNet);
             }
             return result;

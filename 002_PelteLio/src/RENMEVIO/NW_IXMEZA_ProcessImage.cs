@@ -54,8 +54,7 @@ namespace RENMEVIO
         {
             if (Inp == null)
             {
-                Exception FinImgPro = new Exception("NW_IXMEZA_ProcessImage consturctor exception: Inp parameter cannot be null");
-                throw FinImgPro;
+                throw new Exception("NW_IXMEZA_ProcessImage consturctor exception: Inp parameter cannot be null");
             }
             FinImg_Input = Inp;
         }
@@ -66,8 +65,7 @@ namespace RENMEVIO
             {
                 if (FinImg_Input == null)
                 {
-                    Exception FinImgPro = new Exception("OutputAfterProcess exception: Input parameters are set to null, try setting them again");
-                    throw FinImgPro;
+                    throw new Exception("OutputAfterProcess exception: Input parameters are set to null, try setting them again");
                 }
                 // Image Frame should be copied to unmanaged memory here. In the case of multithreating when we need many frames, do it before thread execution, so reuse will be possible
                 IntPtr ImageStorage = Marshal.AllocHGlobal(FinImg_Input.ImageFrame.Length);
@@ -76,8 +74,7 @@ namespace RENMEVIO
                 // takes.
                 if (ImageStorage == IntPtr.Zero)
                 {
-                    Exception FinImgPro = new Exception("OutputAfterProcess exception: Not enough memory");
-                    throw FinImgPro;
+                    throw new Exception("OutputAfterProcess exception: Not enough memory");
                 }
                 // The native call works on this unmanaged copy, which it may modify. The caller's
                 // ImageFrame array is left untouched, and the modified image is read back later
@@ -96,8 +93,7 @@ namespace RENMEVIO
                 {   // Free Input Image Frame before raising exception
                     Marshal.FreeHGlobal(ImageStorage);
                     Marshal.FreeHGlobal(ErrorDiagnostic);
-                    Exception FinImgPro = new Exception("OutputAfterProcess exception: Not enough memory");
-                    throw FinImgPro;
+                    throw new Exception("OutputAfterProcess exception: Not enough memory");
                 }
                 for (int ind = 0; ind < 4; ind++)
                 {   // SegmentList structure initialization and its segment data allocation
@@ -129,8 +125,7 @@ namespace RENMEVIO
                         }
                         Marshal.FreeHGlobal(ImageStorage);
                         Marshal.FreeHGlobal(ErrorDiagnostic);
-                        Exception FinImgPro = new Exception("OutputAfterProcess exception: Not enough memory");
-                        throw FinImgPro;
+                        throw new Exception("OutputAfterProcess exception: Not enough memory");
                     }
                     ExtInfoListSize = (uint)FinImg_Input.ExternalInfoList.Count;
                     // Copies the hints field by field into the blittable struct layout the native
@@ -162,8 +157,7 @@ namespace RENMEVIO
                     }
                     Marshal.FreeHGlobal(ImageStorage);
                     Marshal.FreeHGlobal(ErrorDiagnostic);
-                    Exception FinImgPro = new Exception("OutputAfterProcess exception: Low level IXMEZA_ProcessImage() function returned " + RetCode);
-                    throw FinImgPro;
+                    throw new Exception("OutputAfterProcess exception: Low level IXMEZA_ProcessImage() function returned " + RetCode);
                 }
 
                 // Now copy all data to output structure
@@ -184,8 +178,7 @@ namespace RENMEVIO
                         }
                         Marshal.FreeHGlobal(ImageStorage);
                         Marshal.FreeHGlobal(ErrorDiagnostic);
-                        Exception FinImgPro = new Exception("OutputAfterProcess exception: Not enough memory");
-                        throw FinImgPro;
+                        throw new Exception("OutputAfterProcess exception: Not enough memory");
                     }
                     for (int Ind = 0; Ind < OutputSegmentsNumber; Ind++)
                     {
@@ -225,8 +218,7 @@ namespace RENMEVIO
                     }
                     Marshal.FreeHGlobal(ImageStorage);
                     Marshal.FreeHGlobal(ErrorDiagnostic);
-                    Exception FinImgPro = new Exception("OutputAfterProcess exception: memory allocation failed");
-                    throw FinImgPro;
+                    throw new Exception("OutputAfterProcess exception: memory allocation failed");
                 }
                 // Returns the image as left in the unmanaged copy after processing, which is not
                 // the caller's original array.
@@ -252,15 +244,13 @@ namespace RENMEVIO
             {
                 if (FinImg_Input == null)
                 {
-                    Exception FinImgPro = new Exception("OutputAfterProcess exception: Input parameters are set to null, try setting them again");
-                    throw FinImgPro;
+                    throw new Exception("OutputAfterProcess exception: Input parameters are set to null, try setting them again");
                 }
                 // Image Frame should be copied to unmanaged memory here. In the case of multithreating when we need many frames, do it before thread execution, so reuse will be possible
                 IntPtr ImageStorage = Marshal.AllocHGlobal(FinImg_Input.ImageFrame.Length);
                 if (ImageStorage == IntPtr.Zero)
                 {
-                    Exception FinImgPro = new Exception("OutputAfterProcess exception: Not enough memory");
-                    throw FinImgPro;
+                    throw new Exception("OutputAfterProcess exception: Not enough memory");
                 }
                 Marshal.Copy(FinImg_Input.ImageFrame, 0, ImageStorage, FinImg_Input.ImageFrame.Length);
 
@@ -275,8 +265,7 @@ namespace RENMEVIO
                 {   // Free Input Image Frame before raising exception
                     Marshal.FreeHGlobal(ImageStorage);
                     Marshal.FreeHGlobal(ErrorDiagnostic);
-                    Exception FinImgPro = new Exception("OutputAfterProcess exception: Not enough memory");
-                    throw FinImgPro;
+                    throw new Exception("OutputAfterProcess exception: Not enough memory");
                 }
                 for (int ind = 0; ind < 4; ind++)
                 {   // SegmentList structure initialization and its segment data allocation
@@ -298,8 +287,7 @@ namespace RENMEVIO
                     for (int ind = 0; ind < 4; ind++) { Marshal.FreeHGlobal(SegmentList[ind].SegmentImagePtr); }
                     Marshal.FreeHGlobal(ImageStorage);
                     Marshal.FreeHGlobal(ErrorDiagnostic);
-                    Exception FinImgPro = new Exception("OutputAfterProcess exception: Low level IXMEZA_ProcessImage() function returned " + RetCode);
-                    throw FinImgPro;
+                    throw new Exception("OutputAfterProcess exception: Low level IXMEZA_ProcessImage() function returned " + RetCode);
                 }
 
                 // Now copy all data to output structure
@@ -326,8 +314,7 @@ namespace RENMEVIO
             {
                 if (value == null)
                 {
-                    Exception FinImgPro = new Exception("InputToSet property set exception: value to set cannot be null");
-                    throw FinImgPro;
+                    throw new Exception("InputToSet property set exception: value to set cannot be null");
                 }
                 FinImg_Input = value;
             }
