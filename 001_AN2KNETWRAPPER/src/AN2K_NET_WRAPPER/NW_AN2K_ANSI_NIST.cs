@@ -891,7 +891,7 @@ namespace AN2K_NET_WRAPPER
                         recFirstPtr, typeof(AN2K_Record));
                     AN2K_Record outRecord = new AN2K_Record();
                     // Each record is copied with rec_copy so the returned objects do not depend on
-                    // the tree freed at line 821.
+                    // the tree freed below.
                     An2kdll_NetWrapper.rec_copy(ref outRecord, ref Record);
 
                     NW_AN2K_RECORD AnsiRecord = new NW_AN2K_RECORD(An2k_Utils.MarshalToPointer(outRecord));

@@ -69,8 +69,8 @@ namespace AN2K_NET_WRAPPER
                         IntPtr out_comment_ptr = Marshal.AllocHGlobal(136);
                         IntPtr out_PalmPos_ptr = Marshal.AllocHGlobal(10);
 
-                        IntPtr temp = IntPtr.Zero;
-                        IntPtr pin_list_Ptr = An2k_Utils.MarshalToPointer(temp);
+                        IntPtr pPalmQual_list_ptr = IntPtr.Zero;
+                        IntPtr pin_list_Ptr = An2k_Utils.MarshalToPointer(pPalmQual_list_ptr);
                         Int32 res = An2kdll_NetWrapper.Get_EFTStype15_Info(ref DataRecord, pin_out_image_ptr, out out_image_size, out out_w, out out_h, out out_ppd, out out_ppmm, out_img_compression_ptr, out out_imp, out_source_ptr, out_comment_ptr, out_PalmPos_ptr, pin_list_Ptr);
                         if (res != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                         {
@@ -85,16 +85,16 @@ namespace AN2K_NET_WRAPPER
 
                         // The native side leaves its own allocated list in this slot; zero means
                         // it reported no qualities.
-                        temp = (IntPtr)An2k_Utils.MarshalToStruct(pin_list_Ptr, typeof(IntPtr));
+                        pPalmQual_list_ptr = (IntPtr)An2k_Utils.MarshalToStruct(pin_list_Ptr, typeof(IntPtr));
                         Marshal.FreeHGlobal(pin_list_Ptr);
                         AN2K_PalmQualityList list;
-                        List<NW_AN2K_PALM_QUAL> tempList;
-                        if (temp != IntPtr.Zero)
+                        List<NW_AN2K_PALM_QUAL> PalmQualList;
+                        if (pPalmQual_list_ptr != IntPtr.Zero)
                         {
-                            list = (AN2K_PalmQualityList)An2k_Utils.MarshalToStruct(temp, typeof(AN2K_PalmQualityList));
-                            tempList = An2k_Utils.CreateNETListFromPalmQualList(list);
+                            list = (AN2K_PalmQualityList)An2k_Utils.MarshalToStruct(pPalmQual_list_ptr, typeof(AN2K_PalmQualityList));
+                            PalmQualList = An2k_Utils.CreateNETListFromPalmQualList(list);
                             // Free allocated memory
-                            An2kdll_NetWrapper.free_ANSI_NIST_palm_qual_list(temp);
+                            An2kdll_NetWrapper.free_ANSI_NIST_palm_qual_list(pPalmQual_list_ptr);
                         }
                         else
                         {
@@ -102,13 +102,13 @@ namespace AN2K_NET_WRAPPER
                             // empty list.
                             list = new AN2K_PalmQualityList();
                             list.AlgorhythmsNumber = 0;
-                            tempList = new List<NW_AN2K_PALM_QUAL>();
+                            PalmQualList = new List<NW_AN2K_PALM_QUAL>();
                         }
 
                         NW_AN2K_Type15_StoredInfo imgInfo = new NW_AN2K_Type15_StoredInfo();
                         imgInfo.comment = An2k_Utils.GetStringFromIntPtr(out_comment_ptr, 136);
                         imgInfo.PalmPosition = An2k_Utils.GetStringFromIntPtr(out_PalmPos_ptr, 10);
-                        imgInfo.palm_quality_list = tempList;
+                        imgInfo.palm_quality_list = PalmQualList;
                         imgInfo.h = out_h;
                         imgInfo.ImageCompression = An2k_Utils.GetStringFromIntPtr(out_img_compression_ptr, 10);
                         imgInfo.ImageImpression = out_imp;
@@ -184,14 +184,14 @@ namespace AN2K_NET_WRAPPER
         {
             try
             {
-                IntPtr temp;
-                IntPtr pnt = An2k_Utils.MarshalToPointer(IntPtr.Zero);
+                IntPtr pImagePtr;
+                IntPtr pRecPtr = An2k_Utils.MarshalToPointer(IntPtr.Zero);
                 // Both strings are passed straight to native code, so null is rejected before
                 // anything is allocated.
                 if (ImageCompression == null || PalmPosition == null)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Bad Image Compression or Palm Position";
-                    Marshal.FreeHGlobal(pnt);
+                    Marshal.FreeHGlobal(pRecPtr);
                     return NW_AN2K_ERRORS.NW_AN2K_DLL_BAD_PARAMETER;
                 }
                 Int32 res;
@@ -204,21 +204,21 @@ namespace AN2K_NET_WRAPPER
                     if (ImagePtr.Length < ImageSize)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Number Of pixels less than ImageSize";
-                        Marshal.FreeHGlobal(pnt);
+                        Marshal.FreeHGlobal(pRecPtr);
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_BAD_PARAMETER;
                     }
-                    temp = Marshal.AllocHGlobal(ImageSize);
-                    if (temp == IntPtr.Zero)
+                    pImagePtr = Marshal.AllocHGlobal(ImageSize);
+                    if (pImagePtr == IntPtr.Zero)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Cannot allocate memory";
-                        Marshal.FreeHGlobal(pnt);
+                        Marshal.FreeHGlobal(pRecPtr);
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                     }
-                    Marshal.Copy(ImagePtr, 0, temp, ImageSize);
+                    Marshal.Copy(ImagePtr, 0, pImagePtr, ImageSize);
                 }
                 else
                 {
-                    temp = IntPtr.Zero;
+                    pImagePtr = IntPtr.Zero;
                     ImageSize = 0;
                 }
 
@@ -231,10 +231,10 @@ namespace AN2K_NET_WRAPPER
                     // failed; the image copy is freed before returning.
                     if (pal.AlgorhythmsNumber == 0)
                     {
-                        if (!temp.Equals(IntPtr.Zero))
-                            Marshal.FreeHGlobal(temp);
+                        if (!pImagePtr.Equals(IntPtr.Zero))
+                            Marshal.FreeHGlobal(pImagePtr);
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Cannot create PALM quality list";
-                        Marshal.FreeHGlobal(pnt);
+                        Marshal.FreeHGlobal(pRecPtr);
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                     }
                     pin_palmqual_ptr = An2k_Utils.MarshalToPointer(pal);
@@ -245,11 +245,11 @@ namespace AN2K_NET_WRAPPER
                     pal.AlgorhythmsNumber = 0;
                 }
 
-                res = An2kdll_NetWrapper.image2ETFStype_15(pnt, temp, ImageSize, w, h, PixelDepth, Resolution_ppmm, ImageCompression, ImageImpression, source_str, comment, PalmPosition, pin_palmqual_ptr);
+                res = An2kdll_NetWrapper.image2ETFStype_15(pRecPtr, pImagePtr, ImageSize, w, h, PixelDepth, Resolution_ppmm, ImageCompression, ImageImpression, source_str, comment, PalmPosition, pin_palmqual_ptr);
                 // The unmanaged image copy and the quality list are released whatever the native
                 // result was.
-                if (!temp.Equals(IntPtr.Zero))
-                    Marshal.FreeHGlobal(temp);
+                if (!pImagePtr.Equals(IntPtr.Zero))
+                    Marshal.FreeHGlobal(pImagePtr);
                 if (pal.AlgorhythmsNumber > 0)
                 {
                     An2k_Utils.FreeAllocatedMemForList(pal.Algorhythms, pal.AlgorhythmsNumber);
@@ -258,12 +258,12 @@ namespace AN2K_NET_WRAPPER
                 if (res != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Error in low level image2ETFStype_15 function";
-                    Marshal.FreeHGlobal(pnt);
+                    Marshal.FreeHGlobal(pRecPtr);
                     return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                 }
-                // The native call wrote the new record pointer into the slot pnt.
-                RecPtr = (IntPtr)An2k_Utils.MarshalToStruct(pnt, typeof(IntPtr));
-                Marshal.FreeHGlobal(pnt);
+                // The native call wrote the new record pointer into the slot pRecPtr.
+                RecPtr = (IntPtr)An2k_Utils.MarshalToStruct(pRecPtr, typeof(IntPtr));
+                Marshal.FreeHGlobal(pRecPtr);
                 if (RecPtr == IntPtr.Zero)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Error in low level MarshalToStruct function";
@@ -293,7 +293,7 @@ namespace AN2K_NET_WRAPPER
         {
             try
             {
-                IntPtr temp = IntPtr.Zero;
+                IntPtr pImagePtr = IntPtr.Zero;
                 Int32 res = 0;
                 if ((ImagePtr != null) && ((ImageSize > 0)))
                 {
@@ -302,17 +302,17 @@ namespace AN2K_NET_WRAPPER
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Number Of pixels less than ImageSize";
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_BAD_PARAMETER;
                     }
-                    temp = Marshal.AllocHGlobal(ImageSize);
-                    if (temp == IntPtr.Zero)
+                    pImagePtr = Marshal.AllocHGlobal(ImageSize);
+                    if (pImagePtr == IntPtr.Zero)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Cannot allocate memory";
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                     }
-                    Marshal.Copy(ImagePtr, 0, temp, ImageSize);
+                    Marshal.Copy(ImagePtr, 0, pImagePtr, ImageSize);
                 }
                 else
                 {
-                    temp = IntPtr.Zero;
+                    pImagePtr = IntPtr.Zero;
                     ImageSize = 0;
                 }
 
@@ -323,8 +323,8 @@ namespace AN2K_NET_WRAPPER
                     pal = An2k_Utils.CreatePalmQualListFromNETList(PalmQualitiesList);
                     if (pal.AlgorhythmsNumber == 0)
                     {
-                        if (!temp.Equals(IntPtr.Zero))
-                            Marshal.FreeHGlobal(temp);
+                        if (!pImagePtr.Equals(IntPtr.Zero))
+                            Marshal.FreeHGlobal(pImagePtr);
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Cannot create PALM quality list";
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                     }
@@ -341,9 +341,9 @@ namespace AN2K_NET_WRAPPER
                 AN2K_Record DataRecord = (AN2K_Record)An2k_Utils.MarshalToStruct(RecPtr, typeof(AN2K_Record));
 
 
-                res = An2kdll_NetWrapper.UpdateETFStype_15(ref DataRecord, temp, ImageSize, w, h, Resolution_ppmm, pin_palmqual_ptr);
-                if (!temp.Equals(IntPtr.Zero))
-                    Marshal.FreeHGlobal(temp);
+                res = An2kdll_NetWrapper.UpdateETFStype_15(ref DataRecord, pImagePtr, ImageSize, w, h, Resolution_ppmm, pin_palmqual_ptr);
+                if (!pImagePtr.Equals(IntPtr.Zero))
+                    Marshal.FreeHGlobal(pImagePtr);
                 if (pal.AlgorhythmsNumber > 0)
                 {
                     An2k_Utils.FreeAllocatedMemForList(pal.Algorhythms, pal.AlgorhythmsNumber);

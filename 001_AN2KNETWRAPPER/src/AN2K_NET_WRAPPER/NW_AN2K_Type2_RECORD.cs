@@ -20,8 +20,8 @@ namespace AN2K_NET_WRAPPER
                 {
                     if (RecPtr != IntPtr.Zero)
                     {                       
-                        AN2K_Record temp;
-                        temp = (AN2K_Record)An2k_Utils.MarshalToStruct(RecPtr, typeof(AN2K_Record));
+                        AN2K_Record record;
+                        record = (AN2K_Record)An2k_Utils.MarshalToStruct(RecPtr, typeof(AN2K_Record));
 
                         //allocate memory for strings
                         IntPtr Mak = Marshal.AllocHGlobal(25);
@@ -38,7 +38,7 @@ namespace AN2K_NET_WRAPPER
                         // so it must start as zero; a stale value would be read back as a list and
                         // freed.
                         IntPtr amp_list_ptr_ptr = An2k_Utils.MarshalToPointer(amp_list);
-                        int ret = An2kdll_NetWrapper.Get_EFTStype2_Info(ref temp, Mak, Modl, SerNo, amp_list_ptr_ptr);
+                        int ret = An2kdll_NetWrapper.Get_EFTStype2_Info(ref record, Mak, Modl, SerNo, amp_list_ptr_ptr);
 
                         if (ret != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                         {

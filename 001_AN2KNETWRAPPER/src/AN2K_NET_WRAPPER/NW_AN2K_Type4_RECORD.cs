@@ -133,12 +133,12 @@ namespace AN2K_NET_WRAPPER
             try
             {
                 Int32 FingerPosition = Int32.Parse(finger_position);
-                IntPtr temp;
-                IntPtr pnt = An2k_Utils.MarshalToPointer(IntPtr.Zero);
+                IntPtr pImagePtr;
+                IntPtr pRecPtr = An2k_Utils.MarshalToPointer(IntPtr.Zero);
                 if (ImageCompression == null)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Bad Image Compression";
-                    Marshal.FreeHGlobal(pnt);
+                    Marshal.FreeHGlobal(pRecPtr);
                     return NW_AN2K_ERRORS.NW_AN2K_DLL_BAD_PARAMETER;
                 }
                 Int32 res;
@@ -148,38 +148,38 @@ namespace AN2K_NET_WRAPPER
                     if (ImagePtr.Length < ImageSize)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Number Of pixels less than ImageSize";
-                        Marshal.FreeHGlobal(pnt);
+                        Marshal.FreeHGlobal(pRecPtr);
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_BAD_PARAMETER;
                     }
-                    temp = Marshal.AllocHGlobal(ImageSize);
-                    if (temp == IntPtr.Zero)
+                    pImagePtr = Marshal.AllocHGlobal(ImageSize);
+                    if (pImagePtr == IntPtr.Zero)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Cannot allocate memory";
-                        Marshal.FreeHGlobal(pnt);
+                        Marshal.FreeHGlobal(pRecPtr);
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                     }
-                    Marshal.Copy(ImagePtr, 0, temp, ImageSize);
+                    Marshal.Copy(ImagePtr, 0, pImagePtr, ImageSize);
                 }
                 else
                 {
-                    temp = IntPtr.Zero;
+                    pImagePtr = IntPtr.Zero;
                     ImageSize = 0;
                 }
 
                 // The unmanaged image copy is passed to native code and is freed right after the
                 // call whatever the result.
-                res = An2kdll_NetWrapper.image2ETFStype_4(pnt, temp, ImageSize, ImageImpression, FingerPosition, ImageResolution, w, h, ImageCompression);
-                if (!temp.Equals(IntPtr.Zero))
-                    Marshal.FreeHGlobal(temp);
+                res = An2kdll_NetWrapper.image2ETFStype_4(pRecPtr, pImagePtr, ImageSize, ImageImpression, FingerPosition, ImageResolution, w, h, ImageCompression);
+                if (!pImagePtr.Equals(IntPtr.Zero))
+                    Marshal.FreeHGlobal(pImagePtr);
 
                 if (res != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Error in low level image2ETFStype_4 function";
-                    Marshal.FreeHGlobal(pnt);
+                    Marshal.FreeHGlobal(pRecPtr);
                     return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                 }
-                RecPtr = (IntPtr)An2k_Utils.MarshalToStruct(pnt, typeof(IntPtr));
-                Marshal.FreeHGlobal(pnt);
+                RecPtr = (IntPtr)An2k_Utils.MarshalToStruct(pRecPtr, typeof(IntPtr));
+                Marshal.FreeHGlobal(pRecPtr);
                 if (RecPtr == IntPtr.Zero)
                 {
                     NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Error in low level MarshalToStruct function";
@@ -207,7 +207,7 @@ namespace AN2K_NET_WRAPPER
         {
             try
             {
-                IntPtr temp;
+                IntPtr pImagePtr;
                 Int32 res;
                 if ((ImagePtr != null) && ((ImageSize > 0)))
                 {
@@ -216,27 +216,27 @@ namespace AN2K_NET_WRAPPER
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Number Of pixels less than ImageSize";
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_BAD_PARAMETER;
                     }
-                    temp = Marshal.AllocHGlobal(ImageSize);
-                    if (temp == IntPtr.Zero)
+                    pImagePtr = Marshal.AllocHGlobal(ImageSize);
+                    if (pImagePtr == IntPtr.Zero)
                     {
                         NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION_STRING = "Cannot allocate memory";
                         return NW_AN2K_ERRORS.NW_AN2K_DLL_EXCEPTION;
                     }
-                    Marshal.Copy(ImagePtr, 0, temp, ImageSize);
+                    Marshal.Copy(ImagePtr, 0, pImagePtr, ImageSize);
                 }
                 else
                 {
-                    temp = IntPtr.Zero;
+                    pImagePtr = IntPtr.Zero;
                     ImageSize = 0;
                 }
 
                 // The record is edited through a managed copy that is marshalled back only when
                 // the native call succeeds.
                 AN2K_Record DataRecord = (AN2K_Record)An2k_Utils.MarshalToStruct(RecPtr, typeof(AN2K_Record));
-                res = An2kdll_NetWrapper.UpdateETFStype_4(ref DataRecord, temp, ImageSize, ImageResolution, w, h);
+                res = An2kdll_NetWrapper.UpdateETFStype_4(ref DataRecord, pImagePtr, ImageSize, ImageResolution, w, h);
 
-                if (!temp.Equals(IntPtr.Zero))
-                    Marshal.FreeHGlobal(temp);
+                if (!pImagePtr.Equals(IntPtr.Zero))
+                    Marshal.FreeHGlobal(pImagePtr);
 
                 if (res != NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR)
                 {

@@ -51,11 +51,11 @@ namespace An2k_Net_Wrapper_Utilities
 
             {
                 Marshal.Copy(bufArr, 0, buffer, bufArr.Length);
-                object test = MarshalToStruct(buffer, t);
+                object result = MarshalToStruct(buffer, t);
                 // The block is freed only after the struct has been read into managed memory. If
                 // MarshalToStruct throws, this line never runs.
                 Marshal.FreeHGlobal(buffer);
-                return test;
+                return result;
             }
         }
 
