@@ -23,7 +23,7 @@ public class AnsiNistTests
     static NW_AN2K_Type2_RECORD Type2()
     {
         var rec = new NW_AN2K_Type2_RECORD();
-        Assert.Equal(0, rec.NW_CreateETFStype_2("ACME", "Slap-4", "SN-12345",
+        Assert.Equal(NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR, rec.NW_CreateETFStype_2("ACME", "Slap-4", "SN-12345",
             new List<NW_AN2K_FING_AMP> { new NW_AN2K_FING_AMP(7, "XX"), new NW_AN2K_FING_AMP(10, "UP") }));
         return rec;
     }
@@ -31,14 +31,14 @@ public class AnsiNistTests
     static NW_AN2K_Type4_RECORD Type4()
     {
         var rec = new NW_AN2K_Type4_RECORD();
-        Assert.Equal(0, rec.NW_image2ETFStype_4(Image(40, 30, 1), 1200, 1, "2", 1, 40, 30, NW_AN2K_COMP_ALGORITHMS.NW_COMP_NONE));
+        Assert.Equal(NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR, rec.NW_image2ETFStype_4(Image(40, 30, 1), 1200, 1, "2", 1, 40, 30, NW_AN2K_COMP_ALGORITHMS.NW_COMP_NONE));
         return rec;
     }
 
     static NW_AN2K_Type14_RECORD Type14()
     {
         var rec = new NW_AN2K_Type14_RECORD();
-        Assert.Equal(0, rec.NW_image2ETFStype_14(Image(80, 50, 2), 4000, 80, 50, 8, 20.0,
+        Assert.Equal(NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR, rec.NW_image2ETFStype_14(Image(80, 50, 2), 4000, 80, 50, 8, 20.0,
             NW_AN2K_COMP_ALGORITHMS.NW_COMP_NONE, NW_AN2K_IMPRESSION_CODES.NW_ETFS_14_LIVE_SCAN_PLAN, "ORIG00001",
             "four fingers", NW_AN2K_FINGER_POSITIONS.NW_ETFS_14_FGP_RIGHT_4_FING,
             new List<NW_AN2K_FING_AMP> { new NW_AN2K_FING_AMP(5, "XX") },
@@ -52,7 +52,7 @@ public class AnsiNistTests
     static NW_AN2K_Type15_RECORD Type15()
     {
         var rec = new NW_AN2K_Type15_RECORD();
-        Assert.Equal(0, rec.NW_image2ETFStype_15(Image(60, 60, 3), 3600, 60, 60, 8, 20.0, NW_AN2K_COMP_ALGORITHMS.NW_COMP_NONE,
+        Assert.Equal(NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR, rec.NW_image2ETFStype_15(Image(60, 60, 3), 3600, 60, 60, 8, 20.0, NW_AN2K_COMP_ALGORITHMS.NW_COMP_NONE,
             1, "ORIG00001", "palm", "21", new List<NW_AN2K_PALM_QUAL> { new NW_AN2K_PALM_QUAL(21, 90, 300, 2) }));
         return rec;
     }
@@ -111,7 +111,7 @@ public class AnsiNistTests
     public void UpdateType1_ChangesTheResolutionsInTheBytes()
     {
         var an = NewTransaction();
-        Assert.Equal(0, an.NW_UpdateETFStype_1(39.37f, 19.69f));
+        Assert.Equal(NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR, an.NW_UpdateETFStype_1(39.37f, 19.69f));
         Assert.Contains("1.011:39.37", Encoding.ASCII.GetString(an.Buffer));
         Assert.Equal(39.37f, an.Info.NominalScanRes);
         Assert.Equal(19.69f, an.Info.NominalTXRes);
@@ -168,7 +168,7 @@ public class AnsiNistTests
     public void Type14_UpdateReplacesImageAndLists()
     {
         var rec = Type14();
-        Assert.Equal(0, rec.NW_UpdateETFStype_14(Image(10, 10, 9), 100, 10, 10, 50.0, null,
+        Assert.Equal(NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR, rec.NW_UpdateETFStype_14(Image(10, 10, 9), 100, 10, 10, 50.0, null,
             new List<NW_AN2K_FING_SEGMENT> { new NW_AN2K_FING_SEGMENT(4, 0, 9, 0, 9) }, null, null, null));
         var info = rec.Info;
         Assert.Equal(Image(10, 10, 9), info.ImagePtr);
@@ -203,7 +203,7 @@ public class AnsiNistTests
     public void Type15_UpdateReplacesImageAndQualities()
     {
         var rec = Type15();
-        Assert.Equal(0, rec.NW_UpdateETFStype_15(Image(20, 30, 4), 600, 20, 30, 39.4,
+        Assert.Equal(NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR, rec.NW_UpdateETFStype_15(Image(20, 30, 4), 600, 20, 30, 39.4,
             new List<NW_AN2K_PALM_QUAL> { new NW_AN2K_PALM_QUAL(22, 10, 1, 1) }));
         var info = rec.Info;
         Assert.Equal(Image(20, 30, 4), info.ImagePtr);
@@ -215,8 +215,8 @@ public class AnsiNistTests
     public void Insert_PutsTheRecordAtItsPosition()
     {
         var an = NewTransaction();
-        Assert.Equal(0, an.NW_insert_ANSI_NIST_record_ETFS(Type4(), 1));
-        Assert.Equal(0, an.NW_insert_ANSI_NIST_record_ETFS(Type2(), 1));
+        Assert.Equal(NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR, an.NW_insert_ANSI_NIST_record_ETFS(Type4(), 1));
+        Assert.Equal(NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR, an.NW_insert_ANSI_NIST_record_ETFS(Type2(), 1));
         Assert.Equal(3, an.num_records);
         var text = Encoding.ASCII.GetString(an.Buffer);
         Assert.Contains("1.003:1\x1F" + "2\x1E" + "2\x1F" + "01\x1E" + "4\x1F" + "02", text);
@@ -238,7 +238,7 @@ public class AnsiNistTests
         var an = NewTransaction();
         an.NW_insert_ANSI_NIST_record_ETFS(Type2(), 1);
         an.NW_insert_ANSI_NIST_record_ETFS(Type15(), 2);
-        Assert.Equal(0, an.NW_delete_ANSI_NIST_record(1));
+        Assert.Equal(NW_AN2K_ERRORS.NW_AN2K_DLL_NO_ERROR, an.NW_delete_ANSI_NIST_record(1));
         Assert.Equal(2, an.num_records);
         Assert.DoesNotContain("2.067:", Encoding.ASCII.GetString(an.Buffer));
         Assert.Equal("TCN-0001", an.Info.TransactionControl);

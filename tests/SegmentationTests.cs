@@ -128,7 +128,7 @@ public class SegmentationTests
     public void RotationBuffer_IsSetAndReleased()
     {
         var proc = new NW_IXMEZA_ProcessImage();
-        Assert.Equal(0, proc.NW_IXMEZA_SetRotationBuffer1000DPI(4096));
+        Assert.Equal(NW_IXMEZA_ErrorCodes.NW_IXMEZA_NO_ERROR, proc.NW_IXMEZA_SetRotationBuffer1000DPI(4096));
         Assert.NotEqual(IntPtr.Zero, IXMEZA_Globals.RotationBuffer1000Dpi);
         Assert.Equal(4096u, IXMEZA_Globals.RotationBufferSize);
         proc.NW_IXMEZA_ReleaseRotationBuffer1000DPI();
@@ -136,10 +136,10 @@ public class SegmentationTests
         Assert.Equal(0u, IXMEZA_Globals.RotationBufferSize);
 
         // A size that can't be allocated leaves no freed buffer behind to be freed again.
-        Assert.Equal(0, proc.NW_IXMEZA_SetRotationBuffer1000DPI(1024));
+        Assert.Equal(NW_IXMEZA_ErrorCodes.NW_IXMEZA_NO_ERROR, proc.NW_IXMEZA_SetRotationBuffer1000DPI(1024));
         Assert.Throws<Exception>(() => proc.NW_IXMEZA_SetRotationBuffer1000DPI(uint.MaxValue));
         Assert.Equal(IntPtr.Zero, IXMEZA_Globals.RotationBuffer1000Dpi);
-        Assert.Equal(0, proc.NW_IXMEZA_SetRotationBuffer1000DPI(1024));
+        Assert.Equal(NW_IXMEZA_ErrorCodes.NW_IXMEZA_NO_ERROR, proc.NW_IXMEZA_SetRotationBuffer1000DPI(1024));
         proc.NW_IXMEZA_ReleaseRotationBuffer1000DPI();
     }
 
